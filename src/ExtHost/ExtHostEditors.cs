@@ -1,0 +1,165 @@
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Editor;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Linq;
+using PriteDor.Extension.ExtHost.DocumentSandEditors.Util;
+using PriteDor.Extension.ExtHost.TextEditors.Data;
+using PriteDor.Extension.RPCProtocol;
+
+namespace PriteDor.Extension.ExtHost
+{
+    public class ExtHostEditors
+    {
+        // 用于防止重复触发的变量
+        private string _lastEditorId = null;
+        /// <summary>
+        /// -1 never equals a real position, so the first event after creation is always sent.
+        /// </summary>
+        private int _lastStartLine = -1;
+        private int _lastStartColumn = -1;
+        private int _lastEndLine = -1;
+        private int _lastEndColumn = -1;
+
+        public ExtHostEditors()
+        {
+        }
+
+        /// <summary>
+        /// 处理选择切换事件
+        /// </summary>
+        /// <param name="textView">文本视图</param>
+        /// <param name="selectionChangeKind">选择变化类型</param>
+        public void SelectionModelChanged(IWpfTextView textView, TextEditorSelectionChangeKind selectionChangeKind)
+        {
+            // Throws when called off the UI thread, before the try, so the caller sees it.
+            ThreadHelper.ThrowIfNotOnUIThread("SelectionModelChanged");
+            try
+            {
+                var dte = (EnvDTE80.DTE2)Package.GetGlobalService(typeof(EnvDTE.DTE));
+                // 检查textView是否为null
+                if (textView == null || textView.IsClosed)
+                {
+                    return;
+                }
+
+                // 检查dte或ActiveDocument是否为null
+                if (dte == null || dte.ActiveDocument == null)
+                {
+                    return;
+                }
+
+                var selection = textView.Selection;
+                if (selection == null)
+                {
+                    return;
+                }
+
+                // 获取选择范围
+                int startLine, startColumn, endLine, endColumn;
+
+                // 检查是否有选择
+                if (selection.IsEmpty)
+                {
+                    // 没有选择，只有光标位置
+                    var point = selection.ActivePoint.Position;
+                    // Line numbers sent to the host are one-based.
+                    startLine = GetLineNumberFromPosition(textView, point);
+                    startColumn = GetLineOffsetFromPosition(textView, point);
+                    endLine = startLine;
+                    endColumn = startColumn;
+                }
+                else
+                {
+                    // 有选择区域
+                    var selStart = selection.Start.Position;
+                    var selEnd = selection.End.Position;
+                    startLine = GetLineNumberFromPosition(textView, selStart);
+                    startColumn = GetLineOffsetFromPosition(textView, selStart);
+                    endLine = GetLineNumberFromPosition(textView, selEnd);
+                    endColumn = GetLineOffsetFromPosition(textView, selEnd);
+                }
+
+                // 获取编辑器ID - 使用实际的文件路径
+                var editorId = DocumentToExtHostDataConverter.GetEditorId(textView, dte.ActiveDocument);
+
+                // 检查是否需要触发事件（防止重复触发）
+                if (_lastEditorId == editorId &&
+                    _lastStartLine == startLine &&
+                    _lastStartColumn == startColumn &&
+                    _lastEndLine == endLine &&
+                    _lastEndColumn == endColumn)
+                {
+                    // 与上次的选择区域相同，跳过触发
+                    return;
+                }
+
+                // 更新记录的变量
+                _lastEditorId = editorId;
+                // Recorded before sending; if sending fails, the same selection is still treated
+                // as already sent.
+                _lastStartLine = startLine;
+                _lastStartColumn = startColumn;
+                _lastEndLine = endLine;
+                _lastEndColumn = endColumn;
+
+                // 创建选择变化数据
+                var changeData = EditorPropertiesChangeData.ToEditorSelectionChangeData(
+                    selectionChangeKind, startLine, startColumn, endLine, endColumn);
+                EditorPropertiesChanged(textView, changeData);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private int GetLineNumberFromPosition(IWpfTextView textView, SnapshotPoint point)
+        {
+            // Converts the zero-based snapshot line to the one-based number the host expects.
+            return textView.TextSnapshot.GetLineNumberFromPosition((int)point) + 1; // 转换为从1开始的行号
+        }
+
+        private int GetLineOffsetFromPosition(IWpfTextView textView, SnapshotPoint point)
+        {
+            // 获取行号
+            var line = textView.TextSnapshot.GetLineFromPosition((int)point);
+            // 获取行内偏移量（最小为1）
+            return Math.Max(1, point - line.Start);
+        }
+
+        public void EditorPropertiesChanged(IWpfTextView textView, EditorPropertiesChangeData editorPropertiesChangeData)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread("EditorPropertiesChanged");
+            try
+            {
+                var dte = (EnvDTE80.DTE2)Package.GetGlobalService(typeof(EnvDTE.DTE));
+
+                // 获取当前活动文档
+                if (dte == null || dte.ActiveDocument == null)
+                {
+                    return;
+                }
+
+                var activeDocument = dte.ActiveDocument;
+
+                // 获取编辑器ID
+                string editorId = DocumentToExtHostDataConverter.GetEditorId(textView, activeDocument);
+
+                // Without an editor id there is nothing to address the change to, so it is
+                // dropped.
+                if (string.IsNullOrEmpty(editorId))
+                {
+                    return;
+                }
+
+                // 构建参数数组并发送到RPC
+                var param = new JArray(editorId, JToken.FromObject(editorPropertiesChangeData));
+                RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostEditors), "$acceptEditorPropertiesChanged", param);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
