@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PriteDor.Extension.Interface;
 
 namespace PriteDor.Extension.Configuration
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using Newtonsoft.Json.Linq;
-using PriteDor.Extension.Interface;
-using PriteDor.Extension.RuntimeConfig.Provider;
 
 namespace PriteDor.Extension.Configuration
 {

@@ -6,7 +6,6 @@ using PriteDor.Extension.Bean;
 using PriteDor.Extension.Configuration;
 using PriteDor.Extension.Mef;
 using PriteDor.Extension.RPCProtocol;
-using PriteDor.Extension.ToolWindows.Agent.WindowManager;
 
 
 namespace PriteDor.Extension.ExtHost

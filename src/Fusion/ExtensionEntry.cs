@@ -7,7 +7,6 @@ using Task = System.Threading.Tasks.Task;
 using PriteDor.Extension.Status;
 using PriteDor.Extension.Logging;
 using Microsoft.VisualStudio;
-using PriteDor.Extension.Views.Code;
 using PriteDor.Extension.Views.ToolWindow;
 using PriteDor.Extension.Mef;
 using Microsoft.VisualStudio.ComponentModelHost;

@@ -29,7 +29,6 @@ using PriteDor.Extension.Views.WebView;
 using Timer = System.Windows.Forms.Timer;
 using Process = System.Diagnostics.Process;
 using PriteDor.Extension.MainThread.Terminal;
-using PriteDor.Extension.Views.Views;
 using EnvDTE;
 using PriteDor.Extension.MainThread;
 using Microsoft.VisualStudio.ComponentModelHost;

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.VisualStudio;
 using System.Collections.Generic;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text;

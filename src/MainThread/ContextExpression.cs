@@ -153,12 +153,10 @@ public class ContextGreaterExpression : ContextExpression
             return false;
         }
 
-        object res = null;
+        string res = null;
         try
         {
-            dynamic rpc = RPCControllerHelper.GetRPCController().FindMainThreadProxyByName("MainThreadContext");
-            // The context is looked up through a dynamically typed proxy, so a missing member or a
-            // null proxy raises an exception that is caught below and yields false.
+            var rpc = MefBootstrapper.Resolve<IContextHelper>();
             string val = rpc.Context.TryGetValue(key, out res) ? res?.ToString() : null;
             // Both sides must parse as floats with the current culture; an absent key or
             // non-numeric text gives false.
@@ -194,10 +192,10 @@ public class ContextGreaterEqualsExpression : ContextExpression
             return false;
         }
 
-        object res = null;
+        string res = null;
         try
         {
-            dynamic rpc = RPCControllerHelper.GetRPCController().FindMainThreadProxyByName("MainThreadContext");
+            var rpc = MefBootstrapper.Resolve<IContextHelper>();
             string val = rpc.Context.TryGetValue(key, out res) ? res?.ToString() : null;
             bool flag = float.TryParse(val, out float valFloat);
             bool flag2 = float.TryParse(value, out float valueFloat);

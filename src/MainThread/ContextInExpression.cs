@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using EnvDTE;
 using PriteDor.Extension.Bean;
+using PriteDor.Extension.Mef;
 using PriteDor.Extension.RPCProtocol;
 
 namespace PriteDor.Extension.MainThread;
@@ -29,7 +30,7 @@ public class ContextInExpression : ContextExpression
 
         try
         {
-            var context = RPCControllerHelper.GetRPCController().FindMainThreadProxyByName("MainThreadContext");
+            var context = MefBootstrapper.Resolve<IContextHelper>();
             var doesContainKey = context.Context.TryGetValue(key, out var _value);
             string value = doesContainKey is true ? _value?.ToString() : null;
             var doesContainValueKey = context.Context.TryGetValue(valueKey, out var _valueKey);

@@ -3,6 +3,7 @@ using System.ComponentModel.Design;
 using System.Diagnostics.CodeAnalysis;
 using EnvDTE;
 using PriteDor.Extension.Bean;
+using PriteDor.Extension.Mef;
 using PriteDor.Extension.RPCProtocol;
 
 namespace PriteDor.Extension.MainThread;
@@ -27,7 +28,7 @@ public class ContextNotEqualsExpression : ContextExpression
 
         try
         {
-            var context = RPCControllerHelper.GetRPCController().FindMainThreadProxyByName("MainThreadContext");
+            var context = MefBootstrapper.Resolve<IContextHelper>();
             var doesContainKey = context.Context.TryGetValue(key, out var _v);
             string v = doesContainKey is true ? _v?.ToString() : null;
             // An absent key reads as null, so it counts as different from any non-null value and

@@ -11,9 +11,6 @@ using PriteDor.Extension.Configuration;
 using PriteDor.Extension.Logging;
 using PriteDor.Extension.Mef;
 using PriteDor.Extension.RPCProtocol;
-using PriteDor.Extension.Services;
-using PriteDor.Extension.ThreadedService;
-using ThreadedService = PriteDor.Extension.ThreadedService.ThreadedService;
 
 namespace PriteDor.Extension.MainThread;
 

@@ -9,9 +9,7 @@ using Newtonsoft.Json.Linq;
 using PriteDor.Extension.Configuration;
 using PriteDor.Extension.ExtHost;
 using PriteDor.Extension.Logging;
-using PriteDor.Extension.Models;
 using PriteDor.Extension.RPCProtocol;
-using IThreadedService = PriteDor.Extension.ThreadedService.IThreadedService;
 
 namespace PriteDor.Extension.MainThread;
 

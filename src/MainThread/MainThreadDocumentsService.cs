@@ -13,8 +13,6 @@ using System.Text;
 using PriteDor.Extension.ExtHost.DocumentSandEditors.Util;
 using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using DialogResult = System.Windows.Forms.DialogResult;
-using PriteDor.Extension.Common;
-using PriteDor.Extension.Helpers;
 using PriteDor.Extension.Fusion;
 using PriteDor.Extension.Utilities;
 
@@ -210,7 +208,7 @@ namespace PriteDor.Extension.MainThread
 
             try
             {
-                foreach (UIHierarchyItem item in dte2.ToolWindows.SolutionExplorer.SelectedItems)
+                foreach (UIHierarchyItem item in (Array)dte2.ToolWindows.SolutionExplorer.SelectedItems)
                 {
                     if (item.Object is Project project)
                         return project;

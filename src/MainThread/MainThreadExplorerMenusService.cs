@@ -6,9 +6,7 @@ using EnvDTE;
 using Newtonsoft.Json.Linq;
 using PriteDor.Extension.Menu;
 using PriteDor.Extension.Mef;
-using PriteDor.Extension.Models;
 using PriteDor.Extension.RPCProtocol;
-using PriteDor.Extension.ThreadedService;
 using static PriteDor.Extension.Menu.ExplorerContextMenuManager;
 
 namespace PriteDor.Extension.MainThread;

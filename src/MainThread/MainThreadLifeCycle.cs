@@ -65,7 +65,7 @@ namespace PriteDor.Extension.MainThread
             var workspaceInfo = WorkspaceManager.GetWorkspaceInfo();
             // The workspace is only initialized once its type is known; an Unknown type starts
             // polling instead.
-            if (workspaceInfo != null && workspaceInfo.IsValid() && workspaceInfo.Type != WorkspaceInfo.WorkspaceType.Unknown)
+            if (workspaceInfo != null && workspaceInfo.IsValid() && workspaceInfo.Type != WorkspaceType.None)
             {
                 // 成功获取，直接初始化
                 ExtHostWorkspace.InitializeWorkspace();
@@ -74,7 +74,7 @@ namespace PriteDor.Extension.MainThread
             }
 
             // 如果第一次尝试失败（返回Unknown类型），启动重试机制
-            if (workspaceInfo != null && workspaceInfo.Type == WorkspaceInfo.WorkspaceType.Unknown)
+            if (workspaceInfo != null && workspaceInfo.Type == WorkspaceType.None)
             {
                 // 启动定时重试
                 StartRetryTimer();
@@ -144,7 +144,7 @@ namespace PriteDor.Extension.MainThread
                 var workspaceInfo = WorkspaceManager.GetWorkspaceInfo(true);
                 
                 // 检查是否成功获取到有效的工作区
-                if (workspaceInfo != null && workspaceInfo.IsValid() && workspaceInfo.Type != WorkspaceInfo.WorkspaceType.Unknown)
+                if (workspaceInfo != null && workspaceInfo.IsValid() && workspaceInfo.Type != WorkspaceType.None)
                 {
                     // 成功获取到有效的工作区，初始化
                     ExtHostWorkspace.InitializeWorkspace();

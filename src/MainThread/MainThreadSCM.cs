@@ -245,7 +245,7 @@ namespace PriteDor.Extension.MainThread
         {
             try
             {
-                using (var repo = new Repository(repositoryPath))
+                using (var repo = new LibGit2Sharp.Repository(repositoryPath))
                 {
                     var diffs = new List<string>();
                     var totalTokens = 0;

@@ -177,18 +177,6 @@ namespace PriteDor.Extension.MainThread
             }
         }
 
-        private class ChatUri
-        {
-            [JsonProperty(PropertyName = "path")]
-            public string Path { get; set; }
-
-            [JsonProperty(PropertyName = "scheme")]
-            public string Scheme { get; set; }
-
-            [JsonProperty(PropertyName = "fsPath")]
-            public string FsPath { get; set; }
-        }
-
         /// <summary>
         /// Not used by the code shown; the query is read straight from the JObject.
         /// </summary>

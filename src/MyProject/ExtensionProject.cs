@@ -5,9 +5,7 @@ using PriteDor.Extension;
 using PriteDor.Extension.MyProject;
 using EnvDTE;
 using System.ComponentModel.Composition;
-using PriteDor.Extension.Interface;
 using System.IO;
-using PriteDor.Extension.Util;
 
 namespace PriteDor.Extension.MyProject
 {

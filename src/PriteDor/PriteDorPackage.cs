@@ -8,21 +8,16 @@ using System.Threading.Tasks;
 using EnvDTE;
 using Microsoft;
 using Microsoft.VisualStudio;
-using Microsoft.Extensions.Logging;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.Language.Suggestions;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
-using PriteDor.Extension.Agent;
 using PriteDor.Extension.Fusion;
 using PriteDor.Extension.InlineCompletion.Core;
 using PriteDor.Extension.Logging;
 using PriteDor.Extension.Mef;
 using PriteDor.Extension.MyProject;
-using PriteDor.Extension.StaticEntry;
 using PriteDor.Extension.UI;
-using PriteDor.Extension.Services.FileSystem;
-using PriteDor.Extension.Services.FileWatch;
 using PriteDor.Extension.Views.ToolWindow;
 using PriteDor.Resources;
 using Process=System.Diagnostics.Process;
@@ -31,15 +26,11 @@ using System.Linq;
 using PriteDor.Extension.ExtHost.LanguageFeatures;
 using Microsoft.VisualStudio.Text.Editor;
 using System.Windows;
-using PriteDor.Extension.Common;
-using PriteDor.Extension.Services.Git;
-using Community.VisualStudio.Toolkit;
 using Microsoft.VisualStudio.Shell.TableManager;
 using PriteDor.Extension.Menu;
 using Window = EnvDTE.Window;
 using PriteDor.Extension.Utilities;
 using static Microsoft.VisualStudio.VSConstants;
-using Community.VisualStudio.Toolkit.DependencyInjection.Core;
 
 namespace PriteDor
 {

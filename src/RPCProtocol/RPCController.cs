@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.Shell;
 using Newtonsoft.Json.Linq;
-using PriteDor.Extension.Models;
 using PriteDor.Extension.Mef;
 using PriteDor.Extension.Utilities;
 using PriteDor.Extension.MainThread;

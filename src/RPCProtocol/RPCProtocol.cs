@@ -4,7 +4,6 @@ using Microsoft.VisualStudio.Shell;
 using Newtonsoft.Json.Linq;
 using PriteDor.Extension.Utilities;
 using PriteDor.Extension.Fusion;
-using PriteDor.Extension.Models;
 using PriteDor.Extension.MainThread;
 
 namespace PriteDor.Extension.RPCProtocol

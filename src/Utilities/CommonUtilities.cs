@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Process = System.Diagnostics.Process;
 
 namespace PriteDor.Extension.Utilities
 {

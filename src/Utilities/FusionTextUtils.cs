@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using PriteDor.Extension.Enums;
 using System.Text.RegularExpressions;
 
 namespace PriteDor.Extension.Utilities

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Threading.Tasks;
 using PriteDor.Extension.ExtHost.LanguageFeatures.InlineCompletion;
-using PriteDor.Extension.ExtHost.LanguageFeatures.Parts;
-using PriteDor.Extension.ExtHost.Notebook.Data.Events;
 using PriteDor.Extension.Logging;
 using PriteDor.Extension.RPCProtocol;
 using PriteDor.Extension.Utilities;

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
-using NLog;
 using PriteDor.Extension.InlineCompletion.Models;
 
 namespace PriteDor.Extension.InlineCompletion.Core
@@ -26,6 +25,8 @@ namespace PriteDor.Extension.InlineCompletion.Core
 
         #region Public Properties
         public InlineCompletionItem CurrentItem => _currentItem;
+
+        public InlineCompletionItem Proposal => _currentItem;
 
         public bool IsActive => _isActive;
         #endregion

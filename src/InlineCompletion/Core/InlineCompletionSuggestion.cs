@@ -311,11 +311,11 @@ namespace PriteDor.Extension.InlineCompletion.Core
         {
             switch (reason)
             {
-                case ReasonForDismiss.DismissedByEscape:
+                case ReasonForDismiss.DismissedAfterUserEscape:
                     return CompletionAction.CancelledByEscape;
-                case ReasonForDismiss.DismissedByBackspace:
+                case ReasonForDismiss.DismissedAfterBackspace:
                     return CompletionAction.CancelledByBackspace;
-                case ReasonForDismiss.DismissedByCaretMove:
+                case ReasonForDismiss.DismissedAfterCaretMove:
                     return CompletionAction.CancelledByCaretMove;
                 // Any dismiss reason other than Escape, Backspace or caret move is reported as a
                 // plain cancel.

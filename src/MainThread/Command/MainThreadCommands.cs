@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using PriteDor.Extension;
-using PriteDor.Extension.Adapter;
 using PriteDor.Extension.Logging;
 
 namespace PriteDor.Extension.MainThread.Command

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using PriteDor.Extension.Logging;
-using PriteDor.Extension.Services;
 using PriteDor.Extension.Utilities;
 using PriteDor.Extension.ExtHost.Command;
 

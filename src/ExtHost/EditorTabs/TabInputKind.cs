@@ -1,0 +1,7 @@
+namespace PriteDor.Extension.ExtHost.EditorTabs
+{
+    public enum TabInputKind
+    {
+        Text = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace PriteDor.Extension.ExtHost
+{
+    // SKELETON: issue 4 fills this in.
+    public class ExtHostDocuments
+    {
+    }
+}

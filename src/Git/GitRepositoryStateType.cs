@@ -1,0 +1,8 @@
+namespace PriteDor.Extension.Git
+{
+    public enum GitRepositoryStateType
+    {
+        Clean,
+        Rebasing
+    }
+}

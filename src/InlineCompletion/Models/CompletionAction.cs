@@ -1,0 +1,11 @@
+namespace PriteDor.Extension.InlineCompletion.Models
+{
+    public enum CompletionAction
+    {
+        Accepted,
+        Cancelled,
+        CancelledByEscape,
+        CancelledByBackspace,
+        CancelledByCaretMove
+    }
+}

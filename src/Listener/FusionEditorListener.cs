@@ -1,0 +1,7 @@
+namespace PriteDor.Extension.Listener
+{
+    // SKELETON: issue 4 fills this in.
+    public class FusionEditorListener
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace PriteDor.Extension.Menu
+{
+    public enum SelectedItemType
+    {
+        Unknown,
+        File,
+        Folder,
+        Project,
+        SolutionFolder
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace PriteDor.Extension.MyProject
+{
+    public interface IExtensionProject
+    {
+        Task<EnvDTE.Project?> GetActiveProjectAsync();
+
+        Task<string?> GetActiveProjectPathAsync();
+    }
+}

@@ -1,0 +1,11 @@
+namespace PriteDor.Extension.MyProject
+{
+    public enum WorkspaceType
+    {
+        None,
+        Solution,
+        Folder,
+        File,
+        DefaultShared
+    }
+}

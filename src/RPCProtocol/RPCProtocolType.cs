@@ -1,0 +1,8 @@
+namespace PriteDor.Extension.RPCProtocol
+{
+    public enum RPCProtocolType
+    {
+        Request,
+        Response
+    }
+}

@@ -1,0 +1,7 @@
+namespace PriteDor.Extension.Status
+{
+    internal interface IStatusManager
+    {
+        void StartServer(bool success);
+    }
+}
