@@ -9,7 +9,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using PriteDor.Extension.Fusion;
 using PriteDor.Extension.Logging;
-using PriteDor.Extension.Mef;
 using PriteDor.Extension.Utilities;
 using Process = System.Diagnostics.Process;
 
@@ -25,6 +24,11 @@ namespace PriteDor.Extension.MainThread.Terminal
     {
         private readonly ConcurrentDictionary<int, Process> _terminals = new ConcurrentDictionary<int, Process>();
         private int _latestTerminalId;
+        /// <summary>
+        /// The fusion server's terminal windows, taken when the first window opens: Dispose runs
+        /// while that server is being disposed, when the manager no longer hands it out.
+        /// </summary>
+        private ConcurrentDictionary<int, TerminalToolWindow> _toolWindows;
 
         /// <summary>
         /// Raised with the terminal id and the text each time a shell writes to its output or error
@@ -155,9 +159,13 @@ namespace PriteDor.Extension.MainThread.Terminal
                 ThreadHelper.JoinableTaskFactory.Run(async () =>
                 {
                     await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-                    if (MefBootstrapper.Resolve<IFusionServer>() is FusionServer fusionServer)
+                    if (_toolWindows == null && caller == nameof(CreateTerminal))
                     {
-                        action(fusionServer.terminalToolWindows);
+                        _toolWindows = (SolutionFusionManager.GetFusionServer() as FusionServer)?.terminalToolWindows;
+                    }
+                    if (_toolWindows != null)
+                    {
+                        action(_toolWindows);
                     }
                 });
             }
