@@ -220,6 +220,11 @@ namespace PriteDor.Extension.Git
     {
         private readonly string _path;
 
+        /// <summary>
+        /// 仓库根目录（工作区根目录）
+        /// </summary>
+        public string RepositoryPath => _path;
+
         public GitRepositoryManager(string path)
         {
             _path = path;
@@ -238,7 +243,7 @@ namespace PriteDor.Extension.Git
                 {
                     Name = r.Name,
                     FetchUrl = r.Url,
-                    PushUrls = r.PushRefSpecs.Select(ps => ps.Specification).ToArray()
+                    PushUrls = new[] { r.PushUrl }
                 }).ToList();
 
                 var branch = repo.Head;

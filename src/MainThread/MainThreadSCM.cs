@@ -214,7 +214,8 @@ namespace PriteDor.Extension.MainThread
                         return "";
                     }
 
-                    if (GitUtil.GetRepositoryManager(projectPath) == null)
+                    var manager = GitUtil.GetRepositoryManager(projectPath);
+                    if (manager == null)
                     {
                         Logger.Info(typeof(MainThreadSCM), "GetDiffContents: No git repository found");
                         return "";
@@ -222,7 +223,7 @@ namespace PriteDor.Extension.MainThread
 
                     // 8000 is the token budget passed to GetGitDiff, where tokens are estimated
                     // and not counted exactly.
-                    return GetGitDiff(projectPath, 8000);
+                    return GetGitDiff(manager.RepositoryPath, 8000);
                 }).ConfigureAwait(false);
 
                 Logger.Info(typeof(MainThreadSCM),

@@ -26,8 +26,7 @@ namespace PriteDor.Extension.MainThread
 
         private void SetExtensionState(JArray args, Action<JToken> sendResponseCallback)
         {
-            // The third argument is required but not read. After a successful set no response is
-            // sent.
+            // The third argument is required but not read.
             if (args.Count < 3)
             {
                 sendResponseCallback(null);
@@ -37,6 +36,7 @@ namespace PriteDor.Extension.MainThread
             var value = args[1].ToString();
 
             MainThreadStoragePersistState.Instance.Set(key, value);
+            sendResponseCallback(null);
         }
 
         private void GetExtensionStateRaw(JArray args, Action<JToken> sendResponseCallback)

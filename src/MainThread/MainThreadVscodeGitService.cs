@@ -268,7 +268,7 @@ namespace PriteDor.Extension.MainThread
                         return "";
                     }
 
-                    return GetGitDiff(detectedPath);
+                    return GetGitDiff(repo.RepositoryPath);
                 }).ConfigureAwait(false);
                 
                 Logger.Info(typeof(MainThreadVscodeGitService), $"Diff: Retrieved diff with length {result?.Length ?? 0}");

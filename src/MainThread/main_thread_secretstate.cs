@@ -165,14 +165,14 @@ namespace PriteDor.Extension.MainThread
         }
 
         /// <summary>
-        /// Deleting a missing key does nothing, and unlike Set it sends no change notification to
-        /// the host.
+        /// Deleting a missing key does nothing.
         /// </summary>
         public void Remove(string key)
         {
             if (_scores.ContainsKey(key))
             {
                 _scores.Remove(key);
+                ExtHostSecretState.onDidChangePassword(key);
                 this.SaveState();
             }
 

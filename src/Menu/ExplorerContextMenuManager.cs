@@ -103,28 +103,33 @@ namespace PriteDor.Extension.Menu
                 if (matchIndex >= 0 && matchIndex < s_mruList.Count)
                 {
                     var rule = s_mruList[matchIndex];
-                    var selectedItems = GetSelectedSolutionItems();
-                    // Sent as an empty list; every selected path goes into folders, whatever its
-                    // type.
-                    var resources = new List<Object>();
-                    var folders = new List<object>();
-                    for (int i = 0; i < selectedItems.Count; i++)
-                    {
-                        var item = selectedItems[i];
-                        // Trailing separators are trimmed so "C:\a\" and "C:\a" map to the same
-                        // URI.
-                        string normalizedPath = item.Path?.TrimEnd('\\', '/');
-                        if (!string.IsNullOrEmpty(normalizedPath))
-                        {
-                            folders.Add(UriComponentConverter.GetUriComponents(normalizedPath));
-                        }
-                    }
-
-                    // The command receives exactly two arguments in this order: resources, then
-                    // folders.
-                    ExtHostCommands.executeCommand(rule.Command, new List<object> { resources, folders});
+                    ExtHostCommands.executeCommand(rule.Command, GetCommandArgs(GetSelectedSolutionItems()));
                 }
             }
+        }
+
+        /// <summary>
+        /// The command receives exactly two arguments in this order: resources (selected files),
+        /// then folders.
+        /// </summary>
+        internal static List<object> GetCommandArgs(List<SelectedItemInfo> selectedItems)
+        {
+            var resources = new List<Object>();
+            var folders = new List<object>();
+            for (int i = 0; i < selectedItems.Count; i++)
+            {
+                var item = selectedItems[i];
+                // Trailing separators are trimmed so "C:\a\" and "C:\a" map to the same
+                // URI.
+                string normalizedPath = item.Path?.TrimEnd('\\', '/');
+                if (!string.IsNullOrEmpty(normalizedPath))
+                {
+                    bool isFolder = item.Type == SelectedItemType.Folder || item.Type == SelectedItemType.SolutionFolder;
+                    (isFolder ? folders : resources).Add(UriComponentConverter.GetUriComponents(normalizedPath));
+                }
+            }
+
+            return new List<object> { resources, folders };
         }
 
         public List<SelectedItemInfo> GetSelectedSolutionItems()

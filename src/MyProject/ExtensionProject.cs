@@ -13,23 +13,11 @@ namespace PriteDor.Extension.MyProject
     class ExtensionProject : IExtensionProject
     {
         /// <summary>
-        /// Both fields are cached on first success and never cleared, so a later change of
-        /// selection is not seen.
-        /// </summary>
-        private string activeProjectPath;
-        private EnvDTE.Project? activeProject;
-
-
-        /// <summary>
         /// 获取当前活动项目
         /// </summary>
         /// <returns></returns>
         public async Task<EnvDTE.Project?> GetActiveProjectAsync()
         {
-            // Only a non-null result is cached; when nothing is found the selection is looked up
-            // again on the next call.
-            if (activeProject != null) return activeProject;
-
              // DTE is a COM object and can only be used on the UI thread.
              await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             // 获取DTE
@@ -93,8 +81,7 @@ namespace PriteDor.Extension.MyProject
                     }
                 }
             }
-            activeProject = resultProject;
-            return activeProject;
+            return resultProject;
         }
 
 
@@ -108,11 +95,6 @@ namespace PriteDor.Extension.MyProject
             // The project's FullName can only be read on the UI thread.
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
-            if (activeProjectPath != null)
-            {
-                return activeProjectPath;
-            }
-
             var project = await GetActiveProjectAsync();
 
             // Projects without a file, such as solution folders, have an empty FullName and give
@@ -123,9 +105,7 @@ namespace PriteDor.Extension.MyProject
             }
             
             // 项目FullName属性获取项目文件的完整路径，我们只需要目录部分
-            activeProjectPath = Path.GetDirectoryName(project.FullName);
-            
-            return activeProjectPath;
+            return Path.GetDirectoryName(project.FullName);
         }
     }
 }
