@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
+using System.Reflection;
 
 namespace PriteDor.Extension.Mef
 {
@@ -23,10 +25,40 @@ namespace PriteDor.Extension.Mef
             {
                 if (s_container == null)
                 {
-                    var catalog = new AssemblyCatalog(typeof(MefBootstrapper).Assembly);
-                    s_container = new CompositionContainer(catalog, CompositionOptions.IsThreadSafe);
+                    s_container = new CompositionContainer(new TypeCatalog(LoadableTypes()), CompositionOptions.IsThreadSafe);
                 }
                 return s_container;
+            }
+        }
+
+        /// <summary>
+        /// This assembly's parts; where some can't load (no WPF under Mono), the ones that can.
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            Type[] types;
+            try
+            {
+                types = typeof(MefBootstrapper).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            return types.Where(IsLoadablePart).ToList();
+        }
+
+        private static bool IsLoadablePart(Type type)
+        {
+            try
+            {
+                // Reading the members is what fails where a member's type can't load.
+                type.GetMembers(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+                return new TypeCatalog(type).Parts.Any(part => part.ExportDefinitions.Any());
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
