@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.Linq;
 using System.Reflection;
 
@@ -25,45 +26,14 @@ namespace PriteDor.Extension.Mef
             {
                 if (s_container == null)
                 {
-                    s_container = new CompositionContainer(new TypeCatalog(LoadableTypes()), CompositionOptions.IsThreadSafe);
+                    s_container = new CompositionContainer(new LoadablePartsCatalog(typeof(MefBootstrapper).Assembly), CompositionOptions.IsThreadSafe);
                 }
                 return s_container;
             }
         }
 
         /// <summary>
-        /// This assembly's parts; where some can't load (no WPF under Mono), the ones that can.
-        /// </summary>
-        private static IEnumerable<Type> LoadableTypes()
-        {
-            Type[] types;
-            try
-            {
-                types = typeof(MefBootstrapper).Assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                types = e.Types.Where(t => t != null).ToArray();
-            }
-            return types.Where(IsLoadablePart).ToList();
-        }
-
-        private static bool IsLoadablePart(Type type)
-        {
-            try
-            {
-                // Reading the members is what fails where a member's type can't load.
-                type.GetMembers(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-                return new TypeCatalog(type).Parts.Any(part => part.ExportDefinitions.Any());
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// The first export of T, or null when nothing exports it.
+        /// The first export of T, or null when nothing exports T.
         /// </summary>
         public static T Resolve<T>() where T : class
         {
@@ -73,6 +43,47 @@ namespace PriteDor.Extension.Mef
         public static IEnumerable<T> ResolveMany<T>()
         {
             return GetContainer().GetExportedValues<T>();
+        }
+
+        /// <summary>
+        /// The assembly's parts whose types load; where WPF is missing (Mono), the others are left out.
+        /// </summary>
+        private sealed class LoadablePartsCatalog : ComposablePartCatalog
+        {
+            private readonly List<ComposablePartDefinition> _parts = new List<ComposablePartDefinition>();
+
+            public LoadablePartsCatalog(Assembly assembly)
+            {
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
+
+                foreach (var type in types)
+                {
+                    try
+                    {
+                        foreach (var part in new TypeCatalog(type).Parts)
+                        {
+                            // Reading the exports and imports is what fails on a member whose type can't load.
+                            if (part.ExportDefinitions.Any() && part.ImportDefinitions.Count() >= 0)
+                            {
+                                _parts.Add(part);
+                            }
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+
+            public override IQueryable<ComposablePartDefinition> Parts => _parts.AsQueryable();
         }
     }
 }
