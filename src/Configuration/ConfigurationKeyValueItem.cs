@@ -14,11 +14,10 @@ namespace PriteDor.Extension.Configuration
         /// 选项类型
         /// </summary>
         [JsonProperty("type")]
-        public override string Type { get; set; } = "keyvalue";
+        public override string Type { get; set; } = "object";
 
         /// <summary>
-        /// This writes "keyvalue", but the base class maps "object" to this class, so an item
-        /// written this way does not read back as this type.
+        /// Its "object" type name matches the base mapping, so it round-trips through JsonSubtypes.
         /// </summary>
         public ConfigurationKeyValueItem()
         {

@@ -39,7 +39,7 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
     public IReadOnlyDictionary<string, string> Context => _context;
 
     /// <summary>
-    /// Both handled methods run on the thread pool, so the caller returns before the work is done.
+    /// The handled methods run on the thread pool, so the caller returns before the work is done.
     /// The response arrives later through the callback. Any other method name is ignored and gets
     /// no response.
     /// </summary>
@@ -52,6 +52,9 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
                 break;
             case UPDATE_CONFIGURATION_OPTION:
                 Task.Run(() => UpdateConfigurationOption(args, sendResponseCallback));
+                break;
+            case REMOVE_CONFIGURATION_OPTION:
+                Task.Run(() => RemoveConfigurationOption(args, sendResponseCallback));
                 break;
         }
     }
@@ -128,6 +131,25 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
     }
 
     /// <summary>
+    /// args[1] is the setting key; its stored value is deleted.
+    /// </summary>
+    private void RemoveConfigurationOption(JArray args, System.Action<JToken> sendResponseCallback)
+    {
+        try
+        {
+            var settingKey = args[1].ToString();
+            _localSettingStorageService.DeleteConfigContentData(settingKey);
+            ExtHostConfiguration.AcceptConfigurationChanged(new List<string>() { settingKey });
+            sendResponseCallback.Invoke(null);
+        }
+        catch (System.Exception ex)
+        {
+            Logger.Error(typeof(MainThreadConfiguration), "RemoveConfigurationOption error: " + ex.Message);
+            sendResponseCallback.Invoke(null);
+        }
+    }
+
+    /// <summary>
     /// args[0] maps each setting key to its declaration. Each declaration becomes a typed item, and
     /// defaults are seeded for keys that have no stored value.
     /// </summary>
@@ -167,11 +189,10 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
                     case "string":
                         configItem = new ConfigurationStringItem();
                         break;
-                    // Unknown or missing types fall back to the base item, with no typed default
-                    // seeding below.
+                    // Any other type ("number", "array" or none) has no item class and is
+                    // passed over.
                     default:
-                        configItem = JsonConvert.DeserializeObject<ConfigurationBaseItem>((JsonConvert.SerializeObject(configurationObject)));
-                        break;
+                        continue;
                 }
 
                 if (configItem != null)

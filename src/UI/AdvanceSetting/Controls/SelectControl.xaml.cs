@@ -52,8 +52,8 @@ namespace PriteDor.Extension.UI.AdvanceSetting.Controls
         {
             if (d is SelectControl control && control.DataContext is SelectViewModel viewModel)
             {
-                // Loading an item assigns SelectedValue, which raises ValueChanged, so merely
-                // setting this property also calls OnSettingsSaved.
+                // Loading an item assigns SelectedValue, which raises no ValueChanged, so setting
+                // this property saves nothing.
                 viewModel.UpdateFromConfigurationItem(e.NewValue);
             }
         }

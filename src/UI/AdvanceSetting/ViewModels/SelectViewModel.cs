@@ -53,9 +53,8 @@ namespace PriteDor.Extension.UI.AdvanceSetting.ViewModels
                 _selectedValue = value;
                 OnPropertyChanged();
                 UpdateSelectedIndex();
-                // Every assignment raises ValueChanged, even when the value is unchanged, so
-                // loading a setting also sends the loaded value on as a change.
-                ValueChanged?.Invoke(SettingKey, _selectedValue, "string");
+                // Loading assigns this and sends nothing on; a user's pick arrives through
+                // SelectedIndex, which raises ValueChanged.
             }
         }
 
