@@ -10,7 +10,7 @@ namespace PriteDor.Extension.MainThread.quickopen
         [JsonProperty("label")]
         public string Label { get; set; }
 
-        [JsonProperty("icon")]
+        [JsonProperty("iconClass")]
         public string Icon { get; set; }
 
         [JsonProperty("detail")]
