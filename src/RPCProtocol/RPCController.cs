@@ -166,6 +166,7 @@ namespace PriteDor.Extension.RPCProtocol
                     parameters.Add(0);
                     parameters.Add(null);
                     var proxyObj = FindMainThreadProxyByName("MainThreadStatusBar");
+                    proxyObj?.HandleRequest("$setEntry", parameters, result => { });
                 } );
 
                 // Only sent when a lifecycle proxy exists; otherwise "$onRPCReady" gets no reply.
