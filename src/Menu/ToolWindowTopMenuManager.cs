@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Design;
-using System.Globalization;
-using System.Windows.Forms;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -90,8 +88,7 @@ namespace PriteDor.Extension.Menu
                 if (matchIndex >= 0 && matchIndex < s_mruList.Count)
                 {
                     var rule = s_mruList[matchIndex];
-                    // This only shows the title and does not run the rule's command.
-                    MessageBox.Show(string.Format(CultureInfo.CurrentCulture, "Selected {0}", rule.Title));
+                    ExtHostCommands.executeCommand(rule.Command, null);
                 }
             }
         }
