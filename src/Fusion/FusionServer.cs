@@ -44,10 +44,12 @@ using PriteDor.Extension.ExtHost.EditorTabs;
 namespace PriteDor.Extension.Fusion
 {
     /// <summary>
-    /// Exported through MEF; each instance counts itself in _instanceCount while all instances
-    /// share one helper process through the static fields guarded by _processLock.
+    /// Exported through MEF, a new instance per resolve; each instance counts itself in
+    /// _instanceCount while all instances share one helper process through the static fields
+    /// guarded by _processLock.
     /// </summary>
     [Export(typeof(IFusionServer))]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
     public class FusionServer : IFusionServer, IDisposable
     {
         /// <summary>
@@ -283,7 +285,7 @@ namespace PriteDor.Extension.Fusion
                     // Reads FullName once up front, so a COM failure on that property goes to the
                     // catch before any state is updated.
                     _ = doc.FullName;
-                    UpdateFocusEditorAndDocument(dte, dte.ActiveWindow, doc.FullName);
+                    UpdateFocusEditorAndDocument(dte, doc.ActiveWindow, doc.FullName);
                 }
                 catch (Exception)
                 {

@@ -52,6 +52,8 @@ namespace PriteDor
     {
         private IComponentModel? m_componentHost;
         private EnvDTE.Events _dteEvents;
+        private EnvDTE.SolutionEvents _solutionEvents;
+        private EnvDTE.DocumentEvents _documentEvents;
         private IFusionServer m_fusionServer;
 
         // Process I/O Redirection related fields
@@ -106,14 +108,14 @@ namespace PriteDor
             var dte = await GetServiceAsync(typeof(DTE)) as DTE;
             if (dte != null)
             {
-                EnvDTE.SolutionEvents solutionEvents = dte.Events.SolutionEvents;
-                solutionEvents.Opened += OnSolutionOpened;
-                solutionEvents.BeforeClosing += OnSolutionClosed;
+                // The event objects are kept in fields: once collected, their events stop firing.
+                _dteEvents = dte.Events;
+                _solutionEvents = _dteEvents.SolutionEvents;
+                _solutionEvents.Opened += OnSolutionOpened;
+                _solutionEvents.BeforeClosing += OnSolutionClosed;
 
-                // The DocumentEvents object is kept only in a local, so the subscription depends
-                // on the COM event source staying alive.
-                EnvDTE.DocumentEvents docEvents = dte.Events.get_DocumentEvents();
-                docEvents.DocumentOpened += OnDocumentOpened;
+                _documentEvents = _dteEvents.get_DocumentEvents();
+                _documentEvents.DocumentOpened += OnDocumentOpened;
             }
 
             // Listen for exceptions
