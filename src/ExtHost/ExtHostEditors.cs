@@ -57,29 +57,7 @@ namespace PriteDor.Extension.ExtHost
                 }
 
                 // 获取选择范围
-                int startLine, startColumn, endLine, endColumn;
-
-                // 检查是否有选择
-                if (selection.IsEmpty)
-                {
-                    // 没有选择，只有光标位置
-                    var point = selection.ActivePoint.Position;
-                    // Line numbers sent to the host are one-based.
-                    startLine = GetLineNumberFromPosition(textView, point);
-                    startColumn = GetLineOffsetFromPosition(textView, point);
-                    endLine = startLine;
-                    endColumn = startColumn;
-                }
-                else
-                {
-                    // 有选择区域
-                    var selStart = selection.Start.Position;
-                    var selEnd = selection.End.Position;
-                    startLine = GetLineNumberFromPosition(textView, selStart);
-                    startColumn = GetLineOffsetFromPosition(textView, selStart);
-                    endLine = GetLineNumberFromPosition(textView, selEnd);
-                    endColumn = GetLineOffsetFromPosition(textView, selEnd);
-                }
+                var (startLine, startColumn, endLine, endColumn) = GetSelectionRange(textView.TextSnapshot, selection);
 
                 // 获取编辑器ID - 使用实际的文件路径
                 var editorId = DocumentToExtHostDataConverter.GetEditorId(textView, dte.ActiveDocument);
@@ -114,18 +92,50 @@ namespace PriteDor.Extension.ExtHost
             }
         }
 
-        private int GetLineNumberFromPosition(IWpfTextView textView, SnapshotPoint point)
+        /// <summary>
+        /// The selection as the host reads it: the anchor's line and column, then the caret's, all
+        /// 1-based.
+        /// </summary>
+        internal static (int startLine, int startColumn, int endLine, int endColumn) GetSelectionRange(ITextSnapshot snapshot, ITextSelection selection)
         {
-            // Converts the zero-based snapshot line to the one-based number the host expects.
-            return textView.TextSnapshot.GetLineNumberFromPosition((int)point) + 1; // 转换为从1开始的行号
+            int startLine, startColumn, endLine, endColumn;
+
+            // 检查是否有选择
+            if (selection.IsEmpty)
+            {
+                // 没有选择，只有光标位置
+                var point = selection.ActivePoint.Position;
+                // Line numbers sent to the host are one-based.
+                startLine = GetLineNumberFromPosition(snapshot, point);
+                startColumn = GetLineOffsetFromPosition(snapshot, point);
+                endLine = startLine;
+                endColumn = startColumn;
+            }
+            else
+            {
+                // 有选择区域：锚点在前、光标在后（反向选择时锚点位于光标之后）
+                var selStart = selection.AnchorPoint.Position;
+                var selEnd = selection.ActivePoint.Position;
+                startLine = GetLineNumberFromPosition(snapshot, selStart);
+                startColumn = GetLineOffsetFromPosition(snapshot, selStart);
+                endLine = GetLineNumberFromPosition(snapshot, selEnd);
+                endColumn = GetLineOffsetFromPosition(snapshot, selEnd);
+            }
+            return (startLine, startColumn, endLine, endColumn);
         }
 
-        private int GetLineOffsetFromPosition(IWpfTextView textView, SnapshotPoint point)
+        private static int GetLineNumberFromPosition(ITextSnapshot snapshot, SnapshotPoint point)
+        {
+            // Converts the zero-based snapshot line to the one-based number the host expects.
+            return snapshot.GetLineNumberFromPosition((int)point) + 1; // 转换为从1开始的行号
+        }
+
+        private static int GetLineOffsetFromPosition(ITextSnapshot snapshot, SnapshotPoint point)
         {
             // 获取行号
-            var line = textView.TextSnapshot.GetLineFromPosition((int)point);
-            // 获取行内偏移量（最小为1）
-            return Math.Max(1, point - line.Start);
+            var line = snapshot.GetLineFromPosition((int)point);
+            // 行内偏移量转换为从1开始的列号
+            return point - line.Start + 1;
         }
 
         public void EditorPropertiesChanged(IWpfTextView textView, EditorPropertiesChangeData editorPropertiesChangeData)

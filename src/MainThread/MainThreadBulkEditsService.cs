@@ -83,9 +83,8 @@ namespace PriteDor.Extension.MainThread
                             // 调整行边界
                             int startLine = Math.Max(1, range.startLineNumber);
                             int startCol = range.startColumn; // 起始列直接转换
-                            // The end line is moved one past the given one, e.g. range 3..3 ends
-                            // at line 4, then clamped to the last line.
-                            int endLine = Math.Max(1, range.endLineNumber + 1); // +1是因为需要替换到下一行的开头
+                            // The end line is the given one, clamped to the last line below.
+                            int endLine = Math.Max(1, range.endLineNumber);
                             int endCol = range.endColumn; // 结束列直接转换
                             //行数矫正
                             startLine = Math.Min(Math.Max(1, startLine), lineCount);

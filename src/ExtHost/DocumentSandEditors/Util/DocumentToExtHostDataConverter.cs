@@ -130,7 +130,7 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
         /// </summary>
         /// <param name="filePath">File path</param>
         /// <returns>File encoding name</returns>
-        private static string GetFileEncoding(string filePath)
+        internal static string GetFileEncoding(string filePath)
         {
             // StreamReader assumes UTF-8 unless a byte order mark says otherwise, so files without
             // a mark report UTF-8.
@@ -191,26 +191,7 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
             {
                 ThreadHelper.ThrowIfNotOnUIThread("GetDocumentEncoding");
 
-                // Get encoding from document properties
-                if (document?.Object("") is EnvDTE.TextDocument textDocument)
-                {
-                    // Try to get encoding from DTE 
-                    var dte = (EnvDTE.DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(EnvDTE.DTE));
-                    if (dte != null)
-                    {
-                        try
-                        {
-                            // Try to get document encoding properties
-                            var docProps = dte.get_Properties("Environment", "Documents");
-                            // Once a text document and DTE are both found, the result is always
-                            // "UTF-8" and the file check below is not reached.
-                            return "UTF-8";
-                        }
-                        catch { }
-                    }
-                }
-
-                // Fallback
+                // The encoding comes from the file's byte order mark
                 if (!string.IsNullOrEmpty(document?.FullName))
                 {
                     // If the file cannot be opened, the outer catch returns "UTF-8".
@@ -269,17 +250,17 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
                         // Get actual selection information
                         if (textSelection != null)
                         {
-                            // Line and DisplayColumn are 1-based. DisplayColumn counts tabs at
-                            // their display width, not as characters.
+                            // Line and LineCharOffset are 1-based; LineCharOffset counts a tab as
+                            // one character, as the host's columns do.
                             var anchorPoint = textSelection.AnchorPoint.CreateEditPoint();
 
                             int anchorLine = anchorPoint.Line;
-                            int anchorColumn = anchorPoint.DisplayColumn;
+                            int anchorColumn = anchorPoint.LineCharOffset;
 
                             var activePoint = textSelection.ActivePoint.CreateEditPoint();
 
                             int activeLine = activePoint.Line;
-                            int activeColumn = activePoint.DisplayColumn;
+                            int activeColumn = activePoint.LineCharOffset;
 
                             // Only one selection, from anchor to active point, is reported.
                             addData.Selections = new[] {
@@ -333,9 +314,9 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
             // Convert text changes to ModelContentChange list
             var modelContentChanges = new List<ModelContentChange>();
 
-            // Every change is measured against e.Before and none is shifted by the changes before
-            // it in the list.
-            foreach (var change in e.Changes)
+            // Every change is measured against e.Before. They are sent last-first, so the host,
+            // which applies them one after another, never shifts a change it has yet to apply.
+            foreach (var change in e.Changes.Reverse())
             {
                 var modelContentChange = new ModelContentChange();
 
@@ -447,8 +428,9 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
             }
             catch (Exception)
             {
-                // Fallback to original changes if our improved detection fails
-                foreach (var change in e.Changes)
+                // Fallback to original changes if our improved detection fails, last-first as in
+                // Convert
+                foreach (var change in e.Changes.Reverse())
                 {
                     var modelContentChange = new ModelContentChange();
 
@@ -707,9 +689,8 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
                     lastLinePoint.StartOfLine();
                     lastLinePoint.EndOfLine();
                     // LineCharOffset is 1-based and points just past the last character at the end
-                    // of the line. Adding one more makes the end column two past the last
-                    // character.
-                    lastLineMaxColumn = lastLinePoint.LineCharOffset + 1; // Convert to 1-based column
+                    // of the line, which is the end column the host expects.
+                    lastLineMaxColumn = lastLinePoint.LineCharOffset;
                 }
 
                 // Default visible range: show based on actual window if available
