@@ -301,7 +301,7 @@ namespace PriteDor.Extension.Fusion
             RpcChannelReady();
             InitToolWinodow();
             _ = Task.Run(BackgroundRpcWriterLoopAsync);
-            new FusionEditorListener();
+            new FusionEditorListener(this);
             new FusionFileSystemListener();
         }
 
@@ -326,7 +326,7 @@ namespace PriteDor.Extension.Fusion
         {
             if (this.extHostDocumentsAndEditors == null)
             {
-                this.extHostDocumentsAndEditors =new ExtHostDocumentsAndEditors();
+                this.extHostDocumentsAndEditors =new ExtHostDocumentsAndEditors(this.extHostDocuments);
             }
         }
 
