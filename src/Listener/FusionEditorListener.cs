@@ -134,7 +134,7 @@ namespace PriteDor.Extension.Listener
 
         private void OnSelectionChanged(object sender, EventArgs e)
         {
-            SelectionChanged(((ITextSelection)sender).TextView as IWpfTextView);
+            SelectionChanged((sender as ITextSelection)?.TextView as IWpfTextView);
         }
 
         private void OnCaretPositionChanged(object sender, CaretPositionChangedEventArgs e)

@@ -118,7 +118,7 @@ namespace PriteDor.Extension.ExtHost.EditorTabs
             {
                 id = document.FullName,
                 label = document.Name,
-                input = new TextInputDto(new Uri(document.FullName).ToString()),
+                input = new TextInputDto(ExtHostDocuments.ToUri(document.FullName)),
                 editorId = "text",
                 isActive = isActive
             };
