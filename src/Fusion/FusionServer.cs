@@ -303,7 +303,7 @@ namespace PriteDor.Extension.Fusion
             RpcChannelReady();
             InitToolWinodow();
             _ = Task.Run(BackgroundRpcWriterLoopAsync);
-            new FusionEditorListener();
+            new FusionEditorListener(this);
             new FusionFileSystemListener();
         }
 
@@ -328,7 +328,7 @@ namespace PriteDor.Extension.Fusion
         {
             if (this.extHostDocumentsAndEditors == null)
             {
-                this.extHostDocumentsAndEditors =new ExtHostDocumentsAndEditors();
+                this.extHostDocumentsAndEditors =new ExtHostDocumentsAndEditors(this.extHostDocuments);
             }
         }
 
