@@ -43,6 +43,38 @@ public class ContextExpression : BaseBean
     {
         return true;
     }
+
+    /// <summary>
+    /// The sign of the context value under key minus the rule value, or null when either is missing
+    /// or not a number; the >, >=, < and <= rules are all false on null.
+    /// </summary>
+    protected static int? CompareNumbers(string key, string value)
+    {
+        if (key == null || value == null)
+        {
+            return null;
+        }
+
+        string res = null;
+        try
+        {
+            var rpc = MefBootstrapper.Resolve<IContextHelper>();
+            string val = rpc.Context.TryGetValue(key, out res) ? res?.ToString() : null;
+            // Both sides must parse as floats with the current culture; an absent key or
+            // non-numeric text gives null.
+            bool flag = float.TryParse(val, out float valFloat);
+            bool flag2 = float.TryParse(value, out float valueFloat);
+            if (!flag || !flag2)
+            {
+                return null;
+            }
+            return Math.Sign(valFloat - valueFloat);
+        }
+        catch (Exception e)
+        {
+            return null;
+        }
+    }
 }
 
 // 恒假
@@ -148,32 +180,9 @@ public class ContextGreaterExpression : ContextExpression
 
     public override bool Evaluate()
     {
-        if (key == null || value == null)
-        {
-            return false;
-        }
-
-        string res = null;
-        try
-        {
-            var rpc = MefBootstrapper.Resolve<IContextHelper>();
-            string val = rpc.Context.TryGetValue(key, out res) ? res?.ToString() : null;
-            // Both sides must parse as floats with the current culture; an absent key or
-            // non-numeric text gives false.
-            bool flag = float.TryParse(val, out float valFloat);
-            bool flag2 = float.TryParse(value, out float valueFloat);
-            if (!flag || !flag2)
-            {
-                return false;
-            }
-            // The comparison is written as rule value minus stored value; with stored "2" and rule
-            // "3" it gives 1 > 0, so the result is true.
-            return valueFloat - valFloat > 0;
-        }
-        catch (Exception e)
-        {
-            return false;
-        }
+        // key > value holds when the stored value is the greater one: stored "3" with rule "2"
+        // gives true.
+        return CompareNumbers(key, value) > 0;
     }
 }
 
@@ -187,28 +196,7 @@ public class ContextGreaterEqualsExpression : ContextExpression
 
     public override bool Evaluate()
     {
-        if (key == null || value == null)
-        {
-            return false;
-        }
-
-        string res = null;
-        try
-        {
-            var rpc = MefBootstrapper.Resolve<IContextHelper>();
-            string val = rpc.Context.TryGetValue(key, out res) ? res?.ToString() : null;
-            bool flag = float.TryParse(val, out float valFloat);
-            bool flag2 = float.TryParse(value, out float valueFloat);
-            if (!flag || !flag2)
-            {
-                return false;
-            }
-            // Equal values pass here; stored "3" with rule "3" gives 0 >= 0.
-            return valueFloat - valFloat >= 0;
-        }
-        catch (Exception e)
-        {
-            return false;
-        }
+        // Equal values pass here; stored "3" with rule "3" gives true.
+        return CompareNumbers(key, value) >= 0;
     }
 }

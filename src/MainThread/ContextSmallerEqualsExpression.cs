@@ -7,7 +7,8 @@ using PriteDor.Extension.RPCProtocol;
 namespace PriteDor.Extension.MainThread;
 
 /// <summary>
-/// Defined as the negation of ContextGreaterExpression with the same key and value.
+/// Matches when the context value under key is less than or equal to the rule value; a missing or
+/// non-numeric value gives false, as for the other comparisons.
 /// </summary>
 public class ContextSmallerEqualsExpression : ContextExpression
 {
@@ -18,14 +19,7 @@ public class ContextSmallerEqualsExpression : ContextExpression
 
     public override bool Evaluate()
     {
-        var greaterExpression = new ContextGreaterExpression()
-        {
-            project = project,
-            key = key,
-            value = value
-        };
-        // Whatever makes the greater rule give false, including missing input or a failure, makes
-        // this give true.
-        return !greaterExpression.Evaluate();
+        // Stored "3" with rule "3" gives true.
+        return CompareNumbers(key, value) <= 0;
     }
 }

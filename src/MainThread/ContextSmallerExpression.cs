@@ -7,7 +7,8 @@ using PriteDor.Extension.RPCProtocol;
 namespace PriteDor.Extension.MainThread;
 
 /// <summary>
-/// Defined as the negation of ContextGreaterEqualsExpression with the same key and value.
+/// Matches when the context value under key is less than the rule value; a missing or non-numeric
+/// value gives false, as for the other comparisons.
 /// </summary>
 public class ContextSmallerExpression : ContextExpression
 {
@@ -18,13 +19,7 @@ public class ContextSmallerExpression : ContextExpression
 
     public override bool Evaluate()
     {
-        var greaterEqualsExpression = new ContextGreaterEqualsExpression()
-        {
-            project = project,
-            key = key,
-            value = value
-        };
-        // Whatever makes the greater-or-equal rule give false makes this give true.
-        return !greaterEqualsExpression.Evaluate();
+        // Stored "2" with rule "3" gives true.
+        return CompareNumbers(key, value) < 0;
     }
 }

@@ -92,12 +92,12 @@ namespace PriteDor.Extension.MainThread
                 var menuList = menus.OfType<JArray>().SelectMany(array => array)
                     .OfType<JObject>().Select(obj => obj.ToObject<MenuRule>()).Where(menu => menu != null && menu.Command != "tencentcloud.codingcopilot.inlineChat.start" && menu.Command != "tencentcloud.codingcopilot.chat.summaryCode").ToList();
                 // Menus are grouped by the part of the group before '@' in ordinal string order,
-                // then within a group by descending priority; for example "nav@2" sorts before
-                // "nav@1", and both sort before "z".
+                // then within a group by ascending order; for example "nav@1" sorts before
+                // "nav@2", and both sort before "z".
                 menuList = (from menu in menuList 
                     orderby menu.GetRealGroup() 
                     select menu)
-                    .ThenByDescending(menu => menu.GetPriority().GetValueOrDefault()).ToList();
+                    .ThenBy(menu => menu.GetPriority().GetValueOrDefault()).ToList();
                 var instance = MefBootstrapper.Resolve<CodeWinContextMenuManager>();
                 // On success no response is sent from this method; only the empty-input and
                 // exception paths answer false.

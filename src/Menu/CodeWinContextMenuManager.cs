@@ -81,8 +81,8 @@ namespace PriteDor.Extension.Menu
                 if (matchIndex >= 0 && matchIndex < s_mruList.Count)
                 {
                     menuCommand.Text = s_mruList[matchIndex].Title;
-                    // A rule that is missing or evaluates to anything but true disables the item.
-                    menuCommand.Enabled = s_mruList[matchIndex].GetRealRule()?.Evaluate() == true;
+                    // An item without a rule is always enabled; one with a rule only while it holds.
+                    menuCommand.Enabled = s_mruList[matchIndex].GetRealRule()?.Evaluate() != false;
                 }
             }
         }

@@ -61,16 +61,18 @@ namespace PriteDor.Extension.InlineCompletion.CommandHandler
                 }
 
                 // 执行 Escape 命令
+                // The command stored by KeyBindingEscapeHandler belongs to this key press only: it is
+                // taken and cleared here, so a key that is not handled never leaves it for a later key.
+                var pendingCommand = instance.PendingCommand;
+                instance.PendingCommand = null;
                 var handled = instance.ExecuteEscapeCommand();
                 if (handled)
                 {
                     // 如果KeyBindingEscapeHandler捕获了命令，执行它
-                    if (!string.IsNullOrEmpty(instance.PendingCommand))
+                    if (!string.IsNullOrEmpty(pendingCommand))
                     {
-                        // The pending command runs only after the dismiss was handled; otherwise
-                        // it stays stored.
-                        ExtHostCommands.executeCommand(instance.PendingCommand, null);
-                        instance.PendingCommand = null; // 清除
+                        // The pending command runs only after the dismiss was handled.
+                        ExtHostCommands.executeCommand(pendingCommand, null);
                     }
                     // True consumes Escape, so other Escape behaviour is skipped while a
                     // suggestion was dismissed.

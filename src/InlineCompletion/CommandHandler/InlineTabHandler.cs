@@ -62,16 +62,18 @@ namespace PriteDor.Extension.InlineCompletion.CommandHandler
                 }
 
                 // 尝试执行 tab 命令
+                // The command stored by KeyBindingTabHandler belongs to this key press only: it is
+                // taken and cleared here, so a key that is not handled never leaves it for a later key.
+                var pendingCommand = instance.PendingCommand;
+                instance.PendingCommand = null;
                 var handled = instance.ExecuteTabCommand();
                 if (handled)
                 {
                     // 如果KeyBindingTabHandler捕获了命令，执行它
-                    if (!string.IsNullOrEmpty(instance.PendingCommand))
+                    if (!string.IsNullOrEmpty(pendingCommand))
                     {
-                        // The pending command runs only after a successful accept. If the accept
-                        // was not handled, the stored command is left in place for a later key.
-                        ExtHostCommands.executeCommand(instance.PendingCommand, null);
-                        instance.PendingCommand = null; // 清除
+                        // The pending command runs only after a successful accept.
+                        ExtHostCommands.executeCommand(pendingCommand, null);
                     }
                     // True consumes Tab, so no indentation is inserted.
                     return true; // 返回 true 阻止后续处理器继续处理 Tab

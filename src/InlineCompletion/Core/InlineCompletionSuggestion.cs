@@ -194,20 +194,11 @@ namespace PriteDor.Extension.InlineCompletion.Core
             var shouldInvalidate = false;
             var scenario = CompletionScenario.CaretMove;
 
-            var reasonValue = (int)reason;
-            // The update reason is compared as raw integers against these fixed values; a reason
-            // value not listed here leaves shouldInvalidate false, so the suggestion stays shown.
-            const int CARET_EDIT = 0x00020006;
-            const int TEXT_EDIT = 0x00020004;
-            const int UNDO_REDO_EDIT = 0x00020001;
-            const int KEY_COMMIT = 0x00020005;
-            const int MOUSE_COMMIT = 0x00020007;
-            const int AGGREGATED = 0x00020002;
-            const int OTHER_UPDATE = 0x00020003;
-
-            switch (reasonValue)
+            // Only a divergence after typing, a caret move or Enter asks for a new completion; any
+            // other reason leaves the suggestion as it is.
+            switch (reason)
             {
-                case TEXT_EDIT:
+                case ReasonForUpdate.DivergedAfterTypeChar:
                     // Typing that still matches the start of the shown completion keeps it; only a
                     // mismatch drops it and asks for a new one as a typed-character request.
                     if (!currentItem.CheckPrefixMatch(caret))
@@ -216,29 +207,18 @@ namespace PriteDor.Extension.InlineCompletion.Core
                         scenario = CompletionScenario.TypeChar;
                     }
                     break;
-                case CARET_EDIT:
+                case ReasonForUpdate.DivergedAfterCaretMove:
                     if (!currentItem.CheckPrefixMatch(caret))
                     {
                         shouldInvalidate = true;
                         scenario = CompletionScenario.CaretMove;
                     }
                     break;
-                // A key commit such as Enter always invalidates, whether or not the prefix still
-                // matches, and requests again with the Return scenario.
-                case KEY_COMMIT:
+                // Enter always invalidates, whether or not the prefix still matches, and requests
+                // again with the Return scenario.
+                case ReasonForUpdate.DivergedAfterReturn:
                     shouldInvalidate = true;
                     scenario = CompletionScenario.Return;
-                    break;
-                case MOUSE_COMMIT:
-                    // A mouse commit keeps the CaretMove scenario set above as its default.
-                    shouldInvalidate = true;
-                    break;
-                // Undo/redo, aggregated and other updates never trigger a new request.
-                case UNDO_REDO_EDIT:
-                    break;
-                case AGGREGATED:
-                    break;
-                case OTHER_UPDATE:
                     break;
             }
 

@@ -1,12 +1,15 @@
 namespace PriteDor.Extension.InlineCompletion.Models
 {
-    // SKELETON: issue 5 checks the values against the SDK's ProposalScenario.
+    /// <summary>
+    /// What asked for an inline completion; each value equals the SDK's ProposalScenario member of the
+    /// same name.
+    /// </summary>
     public enum CompletionScenario
     {
-        ExplicitInvocation,
-        TypeChar,
-        Return,
-        CaretMove,
-        CompletedProposal
+        TypeChar = 1,
+        Return = 2,
+        CaretMove = 3,
+        CompletedProposal = 5,
+        ExplicitInvocation = 6
     }
 }

@@ -6,7 +6,10 @@ using PriteDor.Extension.InlineCompletion.Models;
 
 namespace PriteDor.Extension.InlineCompletion.Provider
 {
-    // SKELETON: issue 5 checks the four methods' signatures.
+    /// <summary>
+    /// Asks the host for inline completion items of a view and tells it when one is shown, accepted or
+    /// dismissed.
+    /// </summary>
     internal interface IInlineCompletionItemProvider
     {
         Task<IReadOnlyList<InlineCompletionItem>> ProvideInlineCompletionItemsAsync(Microsoft.VisualStudio.Text.Editor.IWpfTextView textView, SnapshotPoint caretPosition, CompletionScenario scenario, char triggerCharacter, CancellationToken cancellationToken);

@@ -126,9 +126,8 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                     // 处理 insertText：替换前缀中的 tab，添加继承自前缀的空格
                     string processedInsertText = ProcessInsertText(
                         completionItem.InsertText,
-                        currentLine,
-                        caretPosition,
-                        textView);
+                        currentLine.GetText(),
+                        textView.Options.GetOptionValue(DefaultOptions.TabSizeOptionId));
 
                     // Processing can strip everything when the suggestion equals what is already
                     // on the line; such an item is skipped in favour of the next one.
@@ -298,18 +297,15 @@ namespace PriteDor.Extension.InlineCompletion.Provider
         /// Process insert text: replace tabs with spaces of the editor tab size, normalize line endings and strip the part of the first line already present in the current line
         /// </summary>
         /// <param name="insertText">The original insert text</param>
-        /// <param name="currentLine">The current line snapshot</param>
-        /// <param name="caretPosition">The caret position</param>
-        /// <param name="textView">The text view</param>
+        /// <param name="currentLineText">The text of the current line</param>
+        /// <param name="tabSize">The editor's tab size</param>
         /// <returns>Processed insert text</returns>
-        private string ProcessInsertText(string insertText, ITextSnapshotLine currentLine, SnapshotPoint caretPosition, IWpfTextView textView)
+        internal static string ProcessInsertText(string insertText, string currentLineText, int tabSize)
         {
             if (string.IsNullOrEmpty(insertText))
             {
                 return insertText;
             }
-            // Get tab size from editor options
-            var tabSize = textView.Options.GetOptionValue(DefaultOptions.TabSizeOptionId);
 
             // Replace tab in insertText with spaces
             insertText = insertText.Replace("\t", new string(' ', tabSize));
@@ -324,14 +320,11 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                 return string.Empty;
             }
 
-            // Get current line text from line start
-            var currentLineText = currentLine.GetText();
-
             // Calculate current line indentation (number of leading spaces)
             var currentLineIndentation = currentLineText.TakeWhile(c => c == ' ').Count();
 
-            // Get first non-empty line from insertText
-            var firstLine = (lines.FirstOrDefault(line => !string.IsNullOrWhiteSpace(line)) ?? (lines.Length > 0 ? lines[0] : ""))
+            // Get the first line of insertText, the one that is replaced below
+            var firstLine = lines[0]
                 .TrimStart(' ')
                 .Trim('\r', '\n');
 
@@ -340,8 +333,6 @@ namespace PriteDor.Extension.InlineCompletion.Provider
 
             // Calculate processed first line: remove prefix that matches the current line text
             string processedFirstLine;
-            // Only the first non-blank line is compared, but it is the first line of the split
-            // array that gets replaced below, and blank leading lines are then lost.
             if (firstLine == textAfterCursor)
             {
                 // Exact match, remove everything
