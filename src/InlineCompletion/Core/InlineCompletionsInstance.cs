@@ -72,11 +72,11 @@ namespace PriteDor.Extension.InlineCompletion.Core
         }
 
         /// <summary>
-        /// True while the proposal shown in the view is one of ours.
+        /// True while the proposal shown in the view is the one of our current session.
         /// </summary>
         public bool HasActiveCompletion()
         {
-            return _suggestionService.GetDisplayedProposal(_textView) is InlineCompletionItem;
+            return CurrentSession?.Proposal is { } proposal && _suggestionService.GetDisplayedProposal(_textView) == proposal;
         }
 
         /// <summary>
@@ -138,6 +138,7 @@ namespace PriteDor.Extension.InlineCompletion.Core
             }
 
             var session = CurrentSession;
+            CurrentSession = null;
             _joinableTaskFactory.Run(() => session.DismissAsync(ReasonForDismiss.DismissedAfterUserEscape, VsShellUtilities.ShutdownToken));
             return true;
         }
@@ -197,6 +198,14 @@ namespace PriteDor.Extension.InlineCompletion.Core
                 if (items.Count == 0)
                 {
                     return;
+                }
+
+                // A session still open, as when the command asks again while a suggestion is shown,
+                // is closed before a new one is opened.
+                if (CurrentSession != null)
+                {
+                    await CurrentSession.DismissAsync(ReasonForDismiss.DismissedBySession, VsShellUtilities.ShutdownToken);
+                    CurrentSession = null;
                 }
 
                 // Null when the manager cannot show a suggestion now.
