@@ -33,7 +33,7 @@ namespace FusionStub
             "MainThreadCommands", "MainThreadConfiguration", "MainThreadContext", "MainThreadDialogs",
             "MainThreadDocumentsService", "MainThreadEditorTabsService", "MainThreadEditorsService",
             "MainThreadExplorerMenusService", "MainThreadFileSystem", "MainThreadLanguageFeaturesService",
-            "MainThreadLifeCycle", "MainThreadLogService", "MainThreadMessageService", "MainThreadSCM",
+            "MainThreadLifeCycle", "MainThreadLogService", "MainThreadMessageService", "MainThreadQuickOpen", "MainThreadSCM",
             "MainThreadSecretState", "MainThreadStatusBar", "MainThreadStorageService", "MainThreadTerminalService",
             "MainThreadTerminalShellIntegration", "MainThreadToolWindow", "MainThreadVscodeGitService",
             "MainThreadWebviews", "MainThreadWindow", "MainThreadWorkspace",
