@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using Microsoft.VisualStudio.Text;
 using Newtonsoft.Json.Linq;
 using PriteDor.Extension.ExtHost;
 using PriteDor.Extension.ExtHost.DocumentSandEditors.Util;
 using PriteDor.Extension.MainThread;
-using PriteDor.Extension.RPCProtocol;
 using Xunit;
 
 namespace PriteDor.Tests.Documents
@@ -71,10 +69,7 @@ namespace PriteDor.Tests.Documents
         [Fact]
         public void DocumentTheHostHoldsGetsItsChangesUntilItIsClosed()
         {
-            var rpcController = new RecordingRpcController();
-            var controllerProperty = typeof(RPCControllerHelper).GetProperty("RpcController", BindingFlags.NonPublic | BindingFlags.Static);
-            controllerProperty.SetValue(null, rpcController);
-            try
+            using (var rpcController = new RecordingHost())
             {
                 var path = Path.Combine(Path.GetTempPath(), "a.cs");
                 var uri = new Uri(path).ToString();
@@ -93,27 +88,6 @@ namespace PriteDor.Tests.Documents
                 Assert.Equal("b", (string)rpcController.Sent[0].args[1]["changes"][0]["text"]);
                 Assert.True(JToken.DeepEquals(JObject.Parse($"{{\"removedDocuments\":[\"{uri}\"],\"removedEditors\":[\"document_7\"]}}"), rpcController.Sent[1].args[0]));
             }
-            finally
-            {
-                controllerProperty.SetValue(null, null);
-            }
-        }
-
-        private sealed class RecordingRpcController : IRPCController
-        {
-            public List<(string name, JArray args)> Sent { get; } = new List<(string name, JArray args)>();
-
-            public void SendRequest(string remoteService, string name, JArray args, Action<JObject> callback = null)
-            {
-                Sent.Add((remoteService + "." + name, args));
-            }
-
-            public void Init(IRPCProtocol rpcProtocol) => throw new NotSupportedException();
-            public void HandleRequest(RPCProtocolReq req) => throw new NotSupportedException();
-            public void HandleResponse(RPCProtocolRsp rsp) => throw new NotSupportedException();
-            public void SendResponse(int rpcId, int callId, JToken result) => throw new NotSupportedException();
-            public IMainThreadProxy FindMainThreadProxyByName(string name) => throw new NotSupportedException();
-            public void Dispose() { }
         }
     }
 }

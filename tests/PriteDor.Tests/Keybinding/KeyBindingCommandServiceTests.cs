@@ -1,39 +1,20 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using PriteDor.Extension.Keybinding;
 using PriteDor.Extension.MainThread;
 using PriteDor.Extension.Mef;
-using PriteDor.Extension.RPCProtocol;
 using Xunit;
 
 namespace PriteDor.Tests.Keybinding
 {
     public class KeyBindingCommandServiceTests : IDisposable
     {
-        /// <summary>
-        /// Stands in for the host connection and records the commands sent to it.
-        /// </summary>
-        private sealed class RecordingController : IRPCController
-        {
-            public readonly List<string> Sent = new List<string>();
-            public void SendRequest(string remoteService, string name, JArray args, Action<JObject> callback = null) => Sent.Add($"{remoteService}.{name} {args[0]}");
-            public void Init(IRPCProtocol rpcProtocol) { }
-            public void HandleRequest(RPCProtocolReq req) { }
-            public void HandleResponse(RPCProtocolRsp rsp) { }
-            public void SendResponse(int rpcId, int callId, JToken result) { }
-            public IMainThreadProxy FindMainThreadProxyByName(string name) => null;
-            public void Dispose() { }
-        }
-
-        private static readonly PropertyInfo ControllerProperty = typeof(RPCControllerHelper).GetProperty("RpcController", BindingFlags.NonPublic | BindingFlags.Static);
-        private readonly RecordingController _host = new RecordingController();
+        private readonly RecordingHost _host = new RecordingHost();
         private readonly KeyBindingCommandService _service = MefBootstrapper.Resolve<KeyBindingCommandService>();
 
         public KeyBindingCommandServiceTests()
         {
-            ControllerProperty.SetValue(null, _host);
             MefBootstrapper.Resolve<IContextHelper>().SetContext(new JArray("keys.mode", "on"));
             _service.UpdateKeyBindings(new List<KeyBindingRule>
             {
@@ -43,7 +24,7 @@ namespace PriteDor.Tests.Keybinding
             });
         }
 
-        public void Dispose() => ControllerProperty.SetValue(null, null);
+        public void Dispose() => _host.Dispose();
 
         [Theory]
         [InlineData("ctrl+shift+a", "ExtHostCommands.$executeContributedCommand cmd.on")]
@@ -55,7 +36,7 @@ namespace PriteDor.Tests.Keybinding
             var handled = _service.HandleKeyString(keyString);
 
             Assert.Equal(sent != null, handled);
-            Assert.Equal(sent == null ? new string[0] : new[] { sent }, _host.Sent);
+            Assert.Equal(sent == null ? new string[0] : new[] { sent }, _host.Sent.ConvertAll(r => r.name + " " + r.args[0]));
         }
     }
 }
