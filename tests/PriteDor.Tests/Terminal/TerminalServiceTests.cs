@@ -1,9 +1,9 @@
 using System;
-using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using PriteDor.Extension.MainThread.Terminal;
+using PriteDor.Extension.Mef;
 using Xunit;
 
 namespace PriteDor.Tests.Terminal
@@ -12,21 +12,19 @@ namespace PriteDor.Tests.Terminal
     {
         private readonly string _comspec = Environment.GetEnvironmentVariable("COMSPEC");
         private readonly StringBuilder _output = new StringBuilder();
-        // The whole-assembly catalog does not load under Mono (WPF types), so the part is composed alone.
-        private readonly CompositionContainer _container = new CompositionContainer(new TypeCatalog(typeof(TerminalService)));
         private readonly TerminalService _service;
 
         public TerminalServiceTests()
         {
             Environment.SetEnvironmentVariable("COMSPEC", "/bin/sh");
-            _service = _container.GetExportedValue<TerminalService>();
+            _service = MefBootstrapper.Resolve<TerminalService>();
             _service.OutputReceived += OnOutput;
         }
 
         public void Dispose()
         {
             _service.OutputReceived -= OnOutput;
-            _container.Dispose();
+            _service.Dispose();
             Environment.SetEnvironmentVariable("COMSPEC", _comspec);
         }
 
@@ -56,8 +54,8 @@ namespace PriteDor.Tests.Terminal
             int id = _service.CreateTerminal();
 
             // Each request resolves the service again and must find the same terminal.
-            Assert.Equal(id, _container.GetExportedValue<TerminalService>().GetLatestTerminalId());
-            _container.GetExportedValue<TerminalService>().ExecuteCommand(id, "echo hello-terminal");
+            Assert.Equal(id, MefBootstrapper.Resolve<TerminalService>().GetLatestTerminalId());
+            MefBootstrapper.Resolve<TerminalService>().ExecuteCommand(id, "echo hello-terminal");
 
             Assert.Contains("hello-terminal", WaitForOutput("hello-terminal"));
         }
