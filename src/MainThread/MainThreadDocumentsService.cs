@@ -85,10 +85,10 @@ namespace PriteDor.Extension.MainThread
             {
                 // 第一个参数是包含语言和内容的 JSON 字符串
                 var docInfo = JsonConvert.DeserializeObject<Dictionary<string, object>>(args[0].ToString());
-                // The indexer throws KeyNotFoundException when a key is absent, which the catch
-                // turns into a null reply; a present but non-string value becomes empty.
-                string language = docInfo?["language"] as string ?? string.Empty;
-                string content = docInfo?["content"] as string ?? string.Empty;
+                // The host may leave either key out; an absent key, like a present but non-string
+                // value, becomes empty.
+                string language = (docInfo?.TryGetValue("language", out var languageValue) == true ? languageValue : null) as string ?? string.Empty;
+                string content = (docInfo?.TryGetValue("content", out var contentValue) == true ? contentValue : null) as string ?? string.Empty;
 
                 // 初始化建议的文件名
                 string suggestedName = "untitled";

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Linq;
 using PriteDor.Extension.Listener;
 using PriteDor.Extension.Logging;
 
@@ -61,7 +62,8 @@ namespace PriteDor.Extension.MainThread
                 bool success = false;
 
                 // 记录并关闭所有匹配路径的代码编辑器tab
-                foreach (Document doc in dte.Documents)
+                // The list is copied first, as in CloseGroup: closing a document changes dte.Documents.
+                foreach (Document doc in dte.Documents.Cast<Document>().ToList())
                 {
                     try
                     {
