@@ -99,10 +99,8 @@ namespace PriteDor.Extension.MainThread
                     select menu)
                     .ThenBy(menu => menu.GetPriority().GetValueOrDefault()).ToList();
                 var instance = MefBootstrapper.Resolve<CodeWinContextMenuManager>();
-                // On success no response is sent from this method; only the empty-input and
-                // exception paths answer false.
                 instance.SetMenuList(menuList);
-                System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext();
+                sendResponseCallback(true);
             }
             catch (Exception e)
             {

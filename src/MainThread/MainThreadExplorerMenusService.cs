@@ -55,6 +55,7 @@ internal class MainThreadExplorerMenusService : MainThreadProxy, IMainThreadProx
             var explorerContextMenuManager = MefBootstrapper.Resolve<ExplorerContextMenuManager>();
             // Replaces the manager's list with this batch of submenus.
             explorerContextMenuManager.SetMenuList(list);
+            sendResponseCallback.Invoke(true);
         }
         catch (Exception ex)
         {

@@ -56,12 +56,17 @@ namespace PriteDor.Extension.Menu
 
             s_mruList = list;
             s_numItems = list.Count;
-            // Each call registers new commands; calling it twice with overlapping IDs makes
-            // AddCommand throw.
             InitMRUMenu();
         }
         private void InitMRUMenu()
         {
+            // The commands of an earlier list are removed first, so that this list replaces it
+            // (AddCommand throws on an ID already registered).
+            for (int i = 0; _commandService.FindCommand(new CommandID(new Guid("8FFC1F5E-07B5-4D27-ABB6-0A221A1373C3"), baseID + i)) is MenuCommand command; ++i)
+            {
+                _commandService.RemoveCommand(command);
+            }
+
             for (int i = 0; i < s_numItems; ++i)
             {
                 // Create the command for the menu item.

@@ -38,5 +38,26 @@ namespace PriteDor.Tests.Keybinding
             Assert.Equal(new[] { "first", "second", "other" }, items.Select(item => item.Text));
             Assert.Equal(new[] { false, true, true }, items.Select(item => item.Enabled));
         }
+
+        [Fact]
+        public void ALaterMenuListReplacesTheEarlierOneAndIsAnswered()
+        {
+            var commands = new OleMenuCommandService(new NoServices());
+            MefBootstrapper.Resolve<CodeWinContextMenuManager>().Init(commands);
+            var keyBindings = MefBootstrapper.ResolveMany<IMainThreadProxy>().OfType<KeyBindingService>().Single();
+            var replies = new System.Collections.Generic.List<JToken>();
+            string[] Titles() => Enumerable.Range(512, 4).Select(id => (OleMenuCommand)commands.FindCommand(new CommandID(new Guid("8FFC1F5E-07B5-4D27-ABB6-0A221A1373C3"), id)))
+                .TakeWhile(item => item != null).Select(item => { _ = item.OleStatus; return item.Text; }).ToArray();
+            void Update(params string[] titles) => keyBindings.HandleRequest("$updateMenu",
+                new JArray((object)new JArray(titles.Select((title, i) => new JObject { ["title"] = title, ["command"] = title, ["group"] = "g@" + i }))), replies.Add);
+
+            Update("a", "b", "c");
+            Update("d");
+            Assert.Equal(new[] { "d" }, Titles());
+            Update("e", "f");
+            Assert.Equal(new[] { "e", "f" }, Titles());
+            Assert.All(replies, reply => Assert.True(reply.Value<bool>()));
+            Assert.Equal(3, replies.Count);
+        }
     }
 }
