@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using PriteDor.Extension.ExtHost;
 using PriteDor.Extension.MyProject;
 using PriteDor.Extension.Views.ToolWindow;
+using PriteDor.Extension.Views.WebView;
 
 namespace PriteDor.Extension.MainThread
 {
@@ -190,6 +191,8 @@ namespace PriteDor.Extension.MainThread
             var workspaceInfo = WorkspaceManager.GetWorkspaceInfo();
             
             PriteDorToolWindow.ShowToolWindow();
+            // This host learns of the chat view once, so that it sends the page.
+            WebviewBrowserManager.OnHostReady();
 
             sendResponseCallback(null);
         }

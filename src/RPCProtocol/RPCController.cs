@@ -197,14 +197,14 @@ namespace PriteDor.Extension.RPCProtocol
                 type = RPCProtocolType.Request
             };
 
-            // The pending entry is stored after sending, so a response that is handled before line
-            // 169 runs would find no callback.
-            SolutionFusionManager.GetFusionServer().SendMessage( RPCProtocol.method, rpcRequest, "genie" );
-
+            // The pending entry is stored before sending, so a response that arrives at once finds
+            // its callback.
             if ( callback != null )
             {
                 pendingReqMap[ reqId.ToString() ] = callback;
             }
+
+            SolutionFusionManager.GetFusionServer().SendMessage( RPCProtocol.method, rpcRequest, "genie" );
         }
 
         public void SendResponse( int rpcId, int callId, JToken result )

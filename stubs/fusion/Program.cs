@@ -6,7 +6,7 @@
 //  - it opens with the request $onRPCReady: args[0] maps an rpc id to each main-thread proxy of the
 //    extension, args[1] to each ExtHost* service the extension sends to;
 //  - it answers every request it receives with a null result;
-//  - once $onRPCReady is answered, it sends the requests of the file named by FUSION_STUB_REQUESTS,
+//  - once $onRPCReady is first answered, it sends the requests of the file named by FUSION_STUB_REQUESTS,
 //    one {"service":"MainThreadLifeCycle","name":"$onExtensionReady","args":[]} object per line
 //    (blank lines are skipped);
 //  - it writes every frame it receives, decoded, to stderr, which FusionServer logs.
@@ -56,6 +56,7 @@ namespace FusionStub
             var readyCallId = SendRequest(Array.IndexOf(MainThreadServices, "MainThreadLifeCycle"), "$onRPCReady",
                 new object[] { RpcMap(MainThreadServices), RpcMap(ExtHostServices) });
 
+            var requestsSent = false;
             string line;
             while ((line = Console.In.ReadLine()) != null)
             {
@@ -78,8 +79,10 @@ namespace FusionStub
                 {
                     Send(new Dictionary<string, object> { { "rpcId", message["rpcId"] }, { "callId", message["callId"] }, { "type", Response }, { "result", null } });
                 }
-                else if (type == Response && Convert.ToInt32(message["callId"]) == readyCallId)
+                else if (type == Response && Convert.ToInt32(message["callId"]) == readyCallId && !requestsSent)
                 {
+                    // Visual Studio answers $onRPCReady twice; the file is sent on the first answer only.
+                    requestsSent = true;
                     SendRequestsFromFile();
                 }
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using EnvDTE;
 using Microsoft.VisualStudio.Shell;
 using Newtonsoft.Json.Linq;
+using PriteDor.Extension.Logging;
 using PriteDor.Extension.RPCProtocol;
 
 namespace PriteDor.Extension.ExtHost.EditorTabs
@@ -24,17 +25,33 @@ namespace PriteDor.Extension.ExtHost.EditorTabs
         private readonly List<(Window window, EditorTabGroupDto group)> _tabGroups = new List<(Window window, EditorTabGroupDto group)>();
 
         /// <summary>
-        /// Sends the tabs of every open document.
+        /// Sends the tabs of every open document. A document whose DTE object can't be read
+        /// (designers and other non-text documents can throw) is skipped.
         /// </summary>
         public void InitializeEditorTabs()
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(InitializeEditorTabs));
             _tabGroups.Clear();
             var dte = (DTE)Package.GetGlobalService(typeof(DTE));
-            var activePath = dte.ActiveDocument?.FullName;
+            string activePath = null;
+            try
+            {
+                activePath = dte.ActiveDocument?.FullName;
+            }
+            catch (Exception e)
+            {
+                Logger.Warn(typeof(ExtHostEditorTabs), $"Active document unreadable: {e.Message}");
+            }
             foreach (Document document in dte.Documents)
             {
-                AddTabGroup(document, document.FullName == activePath);
+                try
+                {
+                    AddTabGroup(document, document.FullName == activePath);
+                }
+                catch (Exception e)
+                {
+                    Logger.Warn(typeof(ExtHostEditorTabs), $"Document skipped: {e.Message}");
+                }
             }
             SendTabModel();
         }
