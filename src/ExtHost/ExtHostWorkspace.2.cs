@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -396,20 +397,20 @@ namespace PriteDor.Extension.ExtHost
         /// </summary>
         /// <param name="basePath"></param>
         /// <returns></returns>
-        private static bool CheckProjectTrusted(string basePath)
+        internal static bool CheckProjectTrusted(string basePath)
         {
-            // Null or empty paths are reported as untrusted rather than letting Path.Combine
-            // throw.
+            // Null or empty paths are reported as untrusted rather than letting TrimEnd throw.
             if (string.IsNullOrEmpty(basePath))
             {
                 return false;
             }
 
-            // 检查是否存在信任标记文件
-            var trustedMarkerFile = Path.Combine(basePath, ".idea", "trusted.xml");
-            // Trust is only the existence of this file under the workspace root; its contents are
-            // not read.
-            return File.Exists(trustedMarkerFile);
+            // 检查用户是否信任该文件夹
+            var trustedFoldersFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codebuddyForVS2022", "trusted-folders.txt");
+            // Trust is the user's word, kept in the user's own folder with one trusted folder per
+            // line; nothing inside the workspace itself can grant it.
+            return File.Exists(trustedFoldersFile) && File.ReadAllLines(trustedFoldersFile)
+                .Any(folder => string.Equals(folder.Trim().TrimEnd('\\', '/'), basePath.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
         }
     }
 }
