@@ -456,6 +456,12 @@ namespace PriteDor.Extension.Fusion
                         // Newline-delimited, so the server reads one frame per line.
                         await m_processStandardInput.WriteAsync(compactJson + "\n");
                     }
+                    catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+                    {
+                        // The helper exited or its pipe broke: only this frame is lost, and the
+                        // loop goes on with the input of the restarted helper.
+                        Logger.Warn(typeof(FusionServer), $"Failed to send RPC message: {ex.Message}");
+                    }
                     finally
                     {
                         _writeLock.Release();
