@@ -70,6 +70,10 @@ namespace PriteDor.Extension.Fusion
         /// handling has run.
         /// </summary>
         private int m_hasExited;
+        /// <summary>
+        /// Set by the first Init, which starts the writer loop and the listeners.
+        /// </summary>
+        private int m_initialized;
         private int _restartCount = 0;
         private const int MaxRestartCount = 3;
         private bool _disposed;
@@ -296,15 +300,19 @@ namespace PriteDor.Extension.Fusion
 
         /// <summary>
         /// The order matters. The writer loop starts only here, so any message queued before this
-        /// call stays in the channel until Init runs.
+        /// call stays in the channel until Init runs. The writer loop and the listeners start on
+        /// the first call only, so a later call neither reorders frames nor doubles events.
         /// </summary>
         public void Init()
         {
             RpcChannelReady();
             InitToolWinodow();
-            _ = Task.Run(BackgroundRpcWriterLoopAsync);
-            new FusionEditorListener(this);
-            new FusionFileSystemListener();
+            if (Interlocked.Exchange(ref m_initialized, 1) == 0)
+            {
+                _ = Task.Run(BackgroundRpcWriterLoopAsync);
+                new FusionEditorListener(this);
+                new FusionFileSystemListener();
+            }
         }
 
         /// <summary>
