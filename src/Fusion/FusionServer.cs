@@ -172,7 +172,7 @@ namespace PriteDor.Extension.Fusion
 
         /// <summary>
         /// Starts the helper and wires up its exit, stderr and stdout handling; it also runs on
-        /// restart, with the lock already held.
+        /// restart, on the UI thread.
         /// </summary>
         private async Task InitProcess()
         {
@@ -582,9 +582,20 @@ namespace PriteDor.Extension.Fusion
                 {
                     _restartCount++;
                     HasExited = false;
-                    // Not awaited, because the lock is held; the new process is assigned when
-                    // InitProcess finishes.
-                    InitProcess();
+                    // Not awaited, because the lock is held; InitProcess runs on the UI thread, which
+                    // GetEnvs needs, assigns the new process when it finishes, and a failure is logged.
+                    _ = ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
+                    {
+                        await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                        try
+                        {
+                            await InitProcess();
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(typeof(FusionServer), $"Failed to restart the Fusion Server with exception: {ex}");
+                        }
+                    });
                     Logger.Info(typeof(FusionServer), $"Fusion Server restarting... (Attempt {_restartCount})");
                 }
                 else
