@@ -95,13 +95,18 @@ namespace PriteDor.Extension.ExtHost
             finally
             {
                 // 释放定时器资源
-                if (_delayTimer != null)
+                // Under the lock, like the disposal in InitializeWorkspace, so neither sees the
+                // timer between the other's check and its null.
+                lock (_initLock)
                 {
-                    // Runs even when initialization failed or was skipped, so there is no second
-                    // automatic attempt; later ones depend on other callers of
-                    // InitializeWorkspace.
-                    _delayTimer.Dispose();
-                    _delayTimer = null;
+                    if (_delayTimer != null)
+                    {
+                        // Runs even when initialization failed or was skipped, so there is no second
+                        // automatic attempt; later ones depend on other callers of
+                        // InitializeWorkspace.
+                        _delayTimer.Dispose();
+                        _delayTimer = null;
+                    }
                 }
             }
         }
