@@ -42,8 +42,9 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
                 var fullText = GetDocumentText(document, textView);
                 var eol = GetDocumentLineEnding(document, fullText);
 
-                // Use the correct line terminator
-                string[] lineTerminators = eol == "\r\n" ? new[] { "\r\n" } : new[] { "\n", "\r" };
+                // Every line break ends a line, as in the editor, even when the endings are mixed;
+                // CRLF comes first so that it counts as one break
+                string[] lineTerminators = new[] { "\r\n", "\n", "\r" };
                 // StringSplitOptions.None keeps empty entries, so a trailing newline yields a
                 // final empty line and empty text yields one empty line.
                 var lines = fullText.Split(lineTerminators, StringSplitOptions.None);
