@@ -5,6 +5,7 @@ using System.Text;
 using Microsoft.VisualStudio.Text;
 using Newtonsoft.Json.Linq;
 using PriteDor.Extension.ExtHost;
+using PriteDor.Extension.ExtHost.DocumentSandEditors.Data;
 using PriteDor.Extension.ExtHost.DocumentSandEditors.Util;
 using PriteDor.Extension.MainThread;
 using Xunit;
@@ -48,6 +49,19 @@ namespace PriteDor.Tests.Documents
                 text = text.Remove(start, change.Range.endColumn - 1 - start).Insert(start, change.Text);
             }
             Assert.Equal("Xa Xb", text);
+        }
+
+        // A folder named "C# Notes" and a file name with a space: the URI names that same file, in
+        // the form the host knows the document by.
+        [Fact]
+        public void FileUriOfAPathWithHashAndSpaceNamesThatFile()
+        {
+            var path = @"C:\Projects\C# Notes\my file.cs";
+
+            var uri = VirtualFileUriBean.From(path).Uri;
+
+            Assert.Equal(path, new Uri(uri).LocalPath);
+            Assert.Equal(ExtHostDocuments.ToUri(path), uri);
         }
 
         [Fact]

@@ -12,7 +12,8 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Data
         // 构建器基于文件路径：
         public VirtualFileUriBean(string filePath)
         {
-            Uri = "file:///" + filePath.Replace("\\", "/");
+            // The documents' URI form: '#' and '%' are escaped, so they stay part of the path
+            Uri = new System.Uri(filePath).ToString();
         }
 
         // 外部封装的工厂调用方法：
