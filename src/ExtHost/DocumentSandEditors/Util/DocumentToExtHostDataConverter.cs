@@ -506,8 +506,9 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
                     normalizedPath = System.IO.Path.GetFullPath(normalizedPath);
                 }
 
-
-                return new Uri("file:///" + normalizedPath.Replace("\\", "/"), UriKind.Absolute);
+                // The same form as ModelAddedData.Uri, so the editor names its document; a network
+                // share path keeps its server as the host
+                return new Uri(normalizedPath, UriKind.Absolute);
 
             }
             catch
