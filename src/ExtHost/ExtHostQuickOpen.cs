@@ -31,16 +31,16 @@ namespace PriteDor.Extension.ExtHost
         public static void OnDidChangeValue(int sessionId, String value, Action<JObject> complete)
         {
             JArray param = new JArray(sessionId, value);
-            // The complete argument is not passed on; null is sent instead.
-            RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostQuickOpen), "$onDidChangeValue", param, null);
+            // complete runs when the host answers.
+            RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostQuickOpen), "$onDidChangeValue", param, complete);
         }
 
         public static void OnDidHide(int sessionId, Action<JObject> complete)
         {
             JArray param = new JArray();
             param.Add(sessionId);
-            // The complete argument is ignored; no callback is registered.
-            RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostQuickOpen), "$onDidHide", param);
+            // complete runs when the host answers.
+            RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostQuickOpen), "$onDidHide", param, complete);
         }
 
         public static void OnDidChangeActive(int sessionId, List<int> handles, Action<JObject> complete)
@@ -54,7 +54,7 @@ namespace PriteDor.Extension.ExtHost
                 param.Add(array);
             }
             // Like selection changes, a null handle list omits the array entirely.
-            RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostQuickOpen), "$onDidChangeActive", param);
+            RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostQuickOpen), "$onDidChangeActive", param, complete);
         }
     }
 }
