@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.Shell;
@@ -39,7 +41,7 @@ namespace PriteDor.Extension.RPCProtocol
         /// Keyed by the call id as a string so HandleResponse can look up the int callId after
         /// ToString.
         /// </summary>
-        private Dictionary<string, Action<JObject>> pendingReqMap = new Dictionary<string, Action<JObject>>();
+        private ConcurrentDictionary<string, Action<JObject>> pendingReqMap = new ConcurrentDictionary<string, Action<JObject>>();
         private int reqId;
 
         public RPCController()
@@ -85,9 +87,8 @@ namespace PriteDor.Extension.RPCProtocol
         public void HandleResponse( RPCProtocolRsp rsp )
         {
             var callId = rsp.callId.ToString();
-            if ( pendingReqMap.TryGetValue( callId, out var callback ) )
+            if ( pendingReqMap.TryRemove( callId, out var callback ) )
             {
-                pendingReqMap.Remove( callId );
                 JObject result = null;
 
                 // A null result, or one that is not a JSON object (for example a bare number or
@@ -265,7 +266,7 @@ namespace PriteDor.Extension.RPCProtocol
         /// </summary>
         private int GeneratorReqId()
         {
-            return reqId++;
+            return Interlocked.Increment( ref reqId ) - 1;
         }
 
         private void InitMainThreadProxysCache()
