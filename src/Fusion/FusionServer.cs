@@ -134,10 +134,21 @@ namespace PriteDor.Extension.Fusion
                     
                     // Blocks the constructor until the process has started, so the first instance
                     // leaves with its Process and input stream set.
-                    ThreadHelper.JoinableTaskFactory.Run(async () =>
+                    try
                     {
-                        await InitProcess();
-                    });
+                        ThreadHelper.JoinableTaskFactory.Run(async () =>
+                        {
+                            await InitProcess();
+                        });
+                    }
+                    catch
+                    {
+                        // No process started and this instance is not built: the next instance
+                        // tries again.
+                        _processStarted = false;
+                        _instanceCount--;
+                        throw;
+                    }
                 }
                 else if (_sharedProcess != null)
                 {
