@@ -66,8 +66,8 @@ namespace PriteDor.Extension.Fusion
         /// </summary>
         private static bool _processStarted = false;
         /// <summary>
-        /// Kept as an int so Dispose can claim it once with Interlocked.Exchange; 1 means exit
-        /// handling has run.
+        /// Kept as an int so Dispose can set it with Interlocked.Exchange; 1 means exit handling
+        /// has run, or Dispose stopped the process.
         /// </summary>
         private int m_hasExited;
         /// <summary>
@@ -528,7 +528,7 @@ namespace PriteDor.Extension.Fusion
 
         /// <summary>
         /// Only the last live instance tears down the shared process, the RPC protocol and the
-        /// terminals; the exchange stops this from running twice alongside OnProcessExited.
+        /// terminals; setting HasExited stops OnProcessExited from restarting the killed process.
         /// </summary>
         public void Dispose()
         {
@@ -540,14 +540,20 @@ namespace PriteDor.Extension.Fusion
             {
                 _instanceCount--;
 
-                if (_instanceCount <= 0 && Interlocked.Exchange(ref m_hasExited, 1) == 0)
+                if (_instanceCount <= 0)
                 {
+                    // Marked as exited first, so the kill below starts no restart; the rest is torn
+                    // down even when the process had already exited for good.
+                    Interlocked.Exchange(ref m_hasExited, 1);
                     try
                     {
                         ExtHostEditorTabs.Instance?.Clear();
                         RpcProtocol?.Dispose();
                         MefBootstrapper.Resolve<TerminalService>()?.Dispose();
 
+                        // After a restart the live process is the shared one, not the one this
+                        // instance was built with.
+                        Process = _sharedProcess ?? Process;
                         if (Process != null)
                         {
                             ProcessManager.KillProcessTree(Process.Id);
