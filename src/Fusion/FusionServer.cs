@@ -494,8 +494,8 @@ namespace PriteDor.Extension.Fusion
 
         /// <summary>
         /// Reads one line per message. Only lines that look like a JSON object and whose method
-        /// matches RpcProtocol.method are passed on; every other line, and every parse error, is
-        /// dropped.
+        /// matches RpcProtocol.method are passed on; every other line is dropped, and a parse or
+        /// handling error is logged.
         /// </summary>
         private async Task ReadOutputAsync(StreamReader reader)
         {
@@ -519,8 +519,9 @@ namespace PriteDor.Extension.Fusion
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.Error(typeof(FusionServer), $"Failed to handle a message from the Fusion Server: {ex}");
                 }
 
             }
