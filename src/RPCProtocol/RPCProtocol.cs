@@ -4,6 +4,7 @@ using Microsoft.VisualStudio.Shell;
 using Newtonsoft.Json.Linq;
 using PriteDor.Extension.Utilities;
 using PriteDor.Extension.Fusion;
+using PriteDor.Extension.Logging;
 using PriteDor.Extension.MainThread;
 
 namespace PriteDor.Extension.RPCProtocol
@@ -36,8 +37,9 @@ namespace PriteDor.Extension.RPCProtocol
         }
 
         /// <summary>
-        /// The type field is read first to choose the concrete shape. Malformed messages and
-        /// handler exceptions are swallowed, so a failed request is never answered.
+        /// The type field is read first to choose the concrete shape. A request that is malformed
+        /// or whose handler throws is logged and answered with a null result; other failures are
+        /// swallowed.
         /// </summary>
         public void HandleMessage( JObject message )
         {
@@ -53,9 +55,11 @@ namespace PriteDor.Extension.RPCProtocol
                             var req = message.ToObject<RPCProtocolReq>();
                             HandleRequest( req );
                         }
-                        catch ( Exception )
+                        catch ( Exception e )
                         {
-                            // ignored
+                            // Answered with a null result, so the remote caller does not wait forever
+                            Logger.Error( typeof( RPCProtocol ), $"Failed to handle request {message[ "name" ]}: {e}" );
+                            this.RPCController.SendResponse( rpcProtocolMessage.rpcId, rpcProtocolMessage.callId, null );
                         }
                         break;
                     case RPCProtocolType.Response:
