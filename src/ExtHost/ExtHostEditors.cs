@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using PriteDor.Extension.ExtHost.DocumentSandEditors.Util;
 using PriteDor.Extension.ExtHost.TextEditors.Data;
+using PriteDor.Extension.Logging;
 using PriteDor.Extension.RPCProtocol;
 
 namespace PriteDor.Extension.ExtHost
@@ -75,8 +76,8 @@ namespace PriteDor.Extension.ExtHost
 
                 // 更新记录的变量
                 _lastEditorId = editorId;
-                // Recorded before sending; if sending fails, the same selection is still treated
-                // as already sent.
+                // Recorded before sending; a send that fails inside EditorPropertiesChanged is
+                // logged there, and the same selection is still treated as already sent.
                 _lastStartLine = startLine;
                 _lastStartColumn = startColumn;
                 _lastEndLine = endLine;
@@ -87,8 +88,11 @@ namespace PriteDor.Extension.ExtHost
                     selectionChangeKind, startLine, startColumn, endLine, endColumn);
                 EditorPropertiesChanged(textView, changeData);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Forgotten, so the same selection is sent again next time
+                _lastEditorId = null;
+                Logger.Error(typeof(ExtHostEditors), $"Failed to report the selection change: {ex}");
             }
         }
 
@@ -167,8 +171,9 @@ namespace PriteDor.Extension.ExtHost
                 var param = new JArray(editorId, JToken.FromObject(editorPropertiesChangeData));
                 RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostEditors), "$acceptEditorPropertiesChanged", param);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error(typeof(ExtHostEditors), $"Failed to report the editor property change: {ex}");
             }
         }
     }
