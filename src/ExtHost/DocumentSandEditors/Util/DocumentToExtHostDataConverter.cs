@@ -650,7 +650,7 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
         }
 
         /// <summary>
-        /// Get visible ranges from VS text window using IVsTextManager.GetActiveView
+        /// Get visible ranges from the VS text window's own active pane
         /// </summary>
         /// <param name="textWindow">VS text window</param>
         /// <param name="document">Document object</param>
@@ -699,24 +699,22 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
                 var visibleStartLine = 1;
                 var visibleEndLine = maxLine;
 
-                // Try to get real scroll information via IVsTextManager
-                var textManager = Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(Microsoft.VisualStudio.TextManager.Interop.SVsTextManager)) as Microsoft.VisualStudio.TextManager.Interop.IVsTextManager;
-                if (textManager != null)
+                // Try to get real scroll information from this window's own pane; the active view
+                // may show another document
+                var activePane = textWindow.ActivePane;
+                if (activePane != null)
                 {
-                    // 1 corresponds to VIEWFRAME_TYPE_CURRENT
-                    if (textManager.GetActiveView(1, null, out var activeView) == Microsoft.VisualStudio.VSConstants.S_OK && activeView != null)
-                    {
-                        // Bar 1 is the vertical scroll bar, and topLine is the 0-based first
-                        // visible line.
-                        activeView.GetScrollInfo(1, out _, out _, out var visRows, out var topLine);
+                    // StartPoint is the first visible character, so topLine is the 0-based first
+                    // visible line; Height is the number of visible rows.
+                    var topLine = activePane.StartPoint.Line - 1;
+                    var visRows = activePane.Height;
 
-                        if (topLine >= 0)
-                        {
-                            // topLine is 0-based, convert to 1-based
-                            visibleStartLine = topLine + 1;
-                            // visRows is number of visible rows; endLine = top + visRows - 1
-                            visibleEndLine = Math.Min(topLine + Math.Max(visRows, 1) - 1 + 1 /* inclusive */, maxLine);
-                        }
+                    if (topLine >= 0)
+                    {
+                        // topLine is 0-based, convert to 1-based
+                        visibleStartLine = topLine + 1;
+                        // visRows is number of visible rows; endLine = top + visRows - 1
+                        visibleEndLine = Math.Min(topLine + Math.Max(visRows, 1) - 1 + 1 /* inclusive */, maxLine);
                     }
                 }
 
