@@ -20,8 +20,8 @@ namespace PriteDor.Extension.Bean
                 IncludeFields = true
             };
             
-            var serialized = JsonSerializer.Serialize(this, options);
-            return JsonSerializer.Deserialize<T>(serialized, options);
+            var serialized = JsonSerializer.Serialize(this, GetType(), options);
+            return (T)JsonSerializer.Deserialize(serialized, GetType(), options);
         }
     }
 }
