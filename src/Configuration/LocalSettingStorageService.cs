@@ -213,7 +213,7 @@ namespace PriteDor.Extension.Configuration
                     {
                         string json = File.ReadAllText(_configFilePath);
                         // An empty file counts as an empty object; a file that is not valid JSON
-                        // throws here and the catch below starts over with an empty cache.
+                        // throws here and the catch below keeps the cache last read.
                         _cachedConfig = string.IsNullOrEmpty(json) 
                             ? new JObject() 
                             : JObject.Parse(json);
@@ -229,8 +229,10 @@ namespace PriteDor.Extension.Configuration
                 catch (Exception ex)
                 {
                     // After a failed read the time is set to MinValue, so any file that exists
-                    // counts as newer and is read again on the next access.
-                    _cachedConfig = new JObject();
+                    // counts as newer and is read again on the next access. The cache keeps what
+                    // was last read, so a save in between does not wipe the other settings.
+                    if (_cachedConfig == null)
+                        _cachedConfig = new JObject();
                     _lastFileWriteTime = DateTime.MinValue;
                 }
             }

@@ -46,5 +46,20 @@ namespace PriteDor.Tests.Configuration
 
             Assert.Equal("new", storage.GetConfigContentData("s", "string"));
         }
+
+        [Fact]
+        public void ASaveAfterAnUnreadableReloadKeepsTheOtherSettings()
+        {
+            var storage = new LocalSettingStorageService();
+            storage.SaveConfigStringContentData("a", "kept");
+
+            File.WriteAllText(ConfigFile, "{\"a\":");
+            File.SetLastWriteTime(ConfigFile, DateTime.Now.AddMinutes(1));
+            storage.SaveConfigStringContentData("b", "new");
+
+            var saved = JObject.Parse(File.ReadAllText(ConfigFile));
+            Assert.Equal("kept", (string)saved["a"]);
+            Assert.Equal("new", (string)saved["b"]);
+        }
     }
 }
