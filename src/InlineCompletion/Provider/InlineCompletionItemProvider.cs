@@ -127,6 +127,7 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                     string processedInsertText = ProcessInsertText(
                         completionItem.InsertText,
                         currentLine.GetText(),
+                        cn,
                         textView.Options.GetOptionValue(DefaultOptions.TabSizeOptionId));
 
                     // Processing can strip everything when the suggestion equals what is already
@@ -294,13 +295,14 @@ namespace PriteDor.Extension.InlineCompletion.Provider
         }
 
         /// <summary>
-        /// Process insert text: replace tabs with spaces of the editor tab size, normalize line endings and strip the part of the first line already present in the current line
+        /// Process insert text: replace tabs with spaces of the editor tab size, normalize line endings and strip the part of the first line already present in the current line before the caret
         /// </summary>
         /// <param name="insertText">The original insert text</param>
         /// <param name="currentLineText">The text of the current line</param>
+        /// <param name="caretColumn">The caret offset in the current line, where the edit starts</param>
         /// <param name="tabSize">The editor's tab size</param>
         /// <returns>Processed insert text</returns>
-        internal static string ProcessInsertText(string insertText, string currentLineText, int tabSize)
+        internal static string ProcessInsertText(string insertText, string currentLineText, int caretColumn, int tabSize)
         {
             if (string.IsNullOrEmpty(insertText))
             {
@@ -328,8 +330,8 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                 .TrimStart(' ')
                 .Trim('\r', '\n');
 
-            // Get current line text without leading spaces and line breaks
-            var textAfterCursor = currentLineText.TrimStart(' ').Trim('\r', '\n');
+            // Get current line text up to the caret, where the edit starts, without leading spaces and line breaks
+            var textAfterCursor = currentLineText.Substring(0, caretColumn).TrimStart(' ').Trim('\r', '\n');
 
             // Calculate processed first line: remove prefix that matches the current line text
             string processedFirstLine;
@@ -358,8 +360,8 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                 // Remove common prefix from firstLine
                 var prefixToRemove = firstLine.Substring(commonPrefixLength);
 
-                // Keep the indentation when the current line is blank, then append the remaining text
-                processedFirstLine = currentLineText.Substring(0, textAfterCursor.Length == 0 ? currentLineIndentation : 0) + prefixToRemove;
+                // Keep the indentation after the caret, which the edit replaces, when only spaces precede the caret, then append the remaining text
+                processedFirstLine = currentLineText.Substring(0, textAfterCursor.Length == 0 ? Math.Max(0, currentLineIndentation - caretColumn) : 0) + prefixToRemove;
             }
 
             // Build processed lines array

@@ -8,12 +8,14 @@ namespace PriteDor.Tests.Completion
     public class InlineCompletionTests
     {
         [Theory]
-        [InlineData("    fo", "    foo();", "o();")]
-        [InlineData("foo();", "foo();\nbar();", "\r\nbar();")]
-        [InlineData("foo();", "\nbar();", "\r\nbar();")]
-        public void InsertTextDropsWhatTheCurrentLineAlreadyHas(string currentLine, string insertText, string expected)
+        [InlineData("    fo", 6, "    foo();", "o();")]
+        [InlineData("foo();", 6, "foo();\nbar();", "\r\nbar();")]
+        [InlineData("foo();", 6, "\nbar();", "\r\nbar();")]
+        [InlineData("    foo(x)", 8, "foo(x, y)", "x, y)")]
+        [InlineData("    ", 4, "foo();", "foo();")]
+        public void InsertTextDropsWhatTheCurrentLineAlreadyHas(string currentLine, int caret, string insertText, string expected)
         {
-            Assert.Equal(expected, InlineCompletionItemProvider.ProcessInsertText(insertText, currentLine, 4));
+            Assert.Equal(expected, InlineCompletionItemProvider.ProcessInsertText(insertText, currentLine, caret, 4));
         }
 
         [Fact]
