@@ -311,13 +311,12 @@ namespace PriteDor.Extension.Utilities
         }
 
         /// <summary>
-        /// 释放HttpClient资源
+        /// 释放实例；共享的HttpClient不随实例释放
         /// </summary>
         public void Dispose()
         {
-            // The client is static, so disposing any one instance breaks every later request from
-            // all callers.
-            Client.Value?.Dispose();
+            // The client is static and shared by all callers, so an instance leaves it open; it
+            // lives as long as the process.
         }
     }
 }
