@@ -421,9 +421,8 @@ namespace PriteDor.Extension.MyProject
             if (_retryCount >= MaxRetryCount)
             {
                 Logger.Info(typeof(WorkspaceManager), $"WorkspaceManager 内部已重试 {_retryCount} 次，创建默认工作区");
-                // After 5 deferred attempts the default folder is created and the counter
-                // restarts, so a later load gets a fresh 5 retries.
-                _retryCount = 0; // 重置计数器
+                // After 5 deferred attempts the default folder is created, and stays so on later
+                // checks; ClearCache restarts the counter when a solution opens or closes.
             }
             else if (!isSolutionLoading)
             {
