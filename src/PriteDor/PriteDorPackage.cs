@@ -124,13 +124,14 @@ namespace PriteDor
             // Inline Completions
             await RegisterInlineCompletionsListenerAsync();
 
-            // Initialize UI commands
+            // Initialize UI commands; flagged before the awaits so that a solution opened meanwhile
+            // does not register them again
             if (!_isCommandsInitialized)
             {
+                _isCommandsInitialized = true;
                 await OpenChat.InitializeAsync(this);
                 await ToolbarButtonCommand.InitializeAsync(this);
                 await KeyboardShortcutCommands.InitializeAsync(this);
-                _isCommandsInitialized = true;
             }
 
             // Register menu text updates (must be done in InitializeAsync for Microsoft Store extensions)
@@ -181,7 +182,8 @@ namespace PriteDor
             try
             {
                 var dte = await GetServiceAsync(typeof(DTE)) as DTE;
-                if (dte == null)
+                // Checked again: a solution opened during the await may have initialized already
+                if (dte == null || _isExtensionInitialized)
                 {
                     return;
                 }
@@ -336,7 +338,9 @@ namespace PriteDor
                 return;
             }
 
-            // Execute full initialization for first solution open
+            // Execute full initialization for first solution open; flagged before the awaits below
+            // so that the core initializer does not run it again meanwhile
+            _isExtensionInitialized = true;
             var menuCommandService = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
 
             // Initialize ExtensionEntry (heavy operation)
@@ -382,14 +386,11 @@ namespace PriteDor
             // Initialize UI commands
             if (!_isCommandsInitialized)
             {
+                _isCommandsInitialized = true;
                 await OpenChat.InitializeAsync(this);
                 await ToolbarButtonCommand.InitializeAsync(this);
                 await KeyboardShortcutCommands.InitializeAsync(this);
-                _isCommandsInitialized = true;
             }
-
-            // Mark as initialized
-            _isExtensionInitialized = true;
         }
 
         /// <summary>
