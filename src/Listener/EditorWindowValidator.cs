@@ -207,7 +207,7 @@ namespace PriteDor.Extension.Listener
         };
 
         /// <summary>
-        /// Exclusion list of window Captions (substring match)
+        /// Exclusion list of window Captions (whole caption match)
         /// Note: Non-code windows are filtered primarily through ContentType, this is an auxiliary mechanism
         /// </summary>
         private static HashSet<string> _excludedWindowCaptions;
@@ -337,14 +337,12 @@ namespace PriteDor.Extension.Listener
                 if (string.IsNullOrEmpty(caption))
                     return false;
                     
-                // Check exclusion list - substring match
+                // Check exclusion list - whole caption match
                 foreach (string excludedCaption in ExcludedWindowCaptions)
                 {
-                    // This is a case-insensitive substring match via the set's comparer? No,
-                    // string.Contains is ordinal and case-sensitive. Short entries like "Output"
-                    // or "Watch" also reject any document whose caption merely contains them, such
-                    // as a file named "OutputParser.cs".
-                    if (caption.Contains(excludedCaption))
+                    // The whole caption must equal an entry, ignoring case as the set does, so a
+                    // document whose name merely contains one, such as "OutputParser.cs", passes.
+                    if (string.Equals(caption, excludedCaption, StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Info(typeof(EditorWindowValidator), $"Filtered out by window caption: {caption}");
                         return false;
