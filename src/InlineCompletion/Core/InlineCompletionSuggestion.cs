@@ -239,11 +239,13 @@ namespace PriteDor.Extension.InlineCompletion.Core
             try
             {
                 // Cancel is skipped once requested, so accept and dismiss can both call this; a
-                // source already disposed elsewhere is ignored.
+                // source already disposed elsewhere is ignored. Disposing unlinks the source from
+                // the shutdown token, which outlives every suggestion.
                 if (_cancellationTokenSource is { IsCancellationRequested: false })
                 {
                     _cancellationTokenSource.Cancel();
                 }
+                _cancellationTokenSource?.Dispose();
             }
             catch (ObjectDisposedException)
             {
