@@ -259,6 +259,13 @@ namespace PriteDor.Extension.Menu
                     return item.ProjectItems != null && item.ProjectItems.Count > 0;
                 }
 
+                // A project folder is known by its item kind; its "ItemType" property is not set
+                // to either value below.
+                if (item.Kind == EnvDTE.Constants.vsProjectItemKindPhysicalFolder)
+                {
+                    return true;
+                }
+
                 if (item.Properties != null)
                 {
                     string itemType = item.Properties.Item("ItemType")?.Value?.ToString();
