@@ -61,7 +61,7 @@ namespace PriteDor.Extension.MainThread.Command
 
         /// <summary>
         /// Each case replies through sendResponseCallback. Unknown ids get false. An exception
-        /// escaping a case is only logged here, and no reply is sent for it.
+        /// escaping a case is logged here and answered with false.
         /// </summary>
         private void ExecuteCommand(string command, List<object> args, Action<JToken> sendResponseCallback)
         {
@@ -455,6 +455,7 @@ namespace PriteDor.Extension.MainThread.Command
             catch (Exception ex)
             {
                 Logger.Error(typeof(MainThreadCommands), $"Failed to execute command: {ex.Message}");
+                sendResponseCallback(false);
             }
         }
 
