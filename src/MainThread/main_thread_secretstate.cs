@@ -80,6 +80,8 @@ namespace PriteDor.Extension.MainThread
         private const string StorageFileName = "secret-storage.xml";
         public event EventHandler<string> OnPasswordChanged;
         private readonly SecretTable _scores = new SecretTable();
+        // Set once the stored secrets have been read; until then nothing is saved over them.
+        private bool _loaded;
         private SecretStorage()
         {
             // Set in the constructor, so change notifications fire from the start, including for
@@ -145,10 +147,15 @@ namespace PriteDor.Extension.MainThread
 
         /// <summary>
         /// Updates memory, tells the host about the change, then saves; a failed save is swallowed,
-        /// so the host may see a value that was never persisted.
+        /// so the host may see a value that was never persisted. Stored secrets not yet read are
+        /// read first.
         /// </summary>
         public void Set(string key, string value)
         {
+            if (!_loaded)
+            {
+                LoadState();
+            }
             _scores[key] = value;
             ExtHostSecretState.onDidChangePassword(key);
 
@@ -169,6 +176,10 @@ namespace PriteDor.Extension.MainThread
         /// </summary>
         public void Remove(string key)
         {
+            if (!_loaded)
+            {
+                LoadState();
+            }
             if (_scores.ContainsKey(key))
             {
                 _scores.Remove(key);
@@ -182,7 +193,7 @@ namespace PriteDor.Extension.MainThread
         public void LoadState()
         {
             // Any failure to read, decrypt, or parse leaves the table as it was, without surfacing
-            // an error.
+            // an error, and SaveState writes nothing until a later load succeeds.
             try
             {
                 SettingsManager settingsManager = new ShellSettingsManager(ServiceProvider.GlobalProvider);
@@ -214,7 +225,7 @@ namespace PriteDor.Extension.MainThread
                         }
                     }
                 }
-
+                _loaded = true;
             }
             catch (Exception)
             {
@@ -225,6 +236,10 @@ namespace PriteDor.Extension.MainThread
         // 将数据保存到持久化存储中
         public void SaveState()
         {
+            if (!_loaded)
+            {
+                return;
+            }
             try
             {
                 // 创建XML文档
