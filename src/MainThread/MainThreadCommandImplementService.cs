@@ -102,12 +102,13 @@ namespace PriteDor.Extension.MainThread
 
         /// <summary>
         /// A file URI whose path exists is read from disk; anything else falls back to the query
-        /// field as Base64 UTF-8 text, and an empty string is returned when neither works.
+        /// field as Base64 UTF-8 text, and an empty string is returned when neither works or there
+        /// is no URI (an added or deleted file).
         /// </summary>
         private string GetContentFromUri(JObject uriObj)
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(GetContentFromUri));
-            var scheme = uriObj["scheme"]?.ToString();
+            var scheme = uriObj?["scheme"]?.ToString();
             if (scheme?.ToLower() == "file")
             {
                 var path = uriObj["path"]?.ToString();
@@ -119,7 +120,7 @@ namespace PriteDor.Extension.MainThread
 
             try
             {
-                var base64Content = uriObj["query"]?.ToString();
+                var base64Content = uriObj?["query"]?.ToString();
                 if (!string.IsNullOrEmpty(base64Content))
                 {
                     var bytes = Convert.FromBase64String(base64Content);
