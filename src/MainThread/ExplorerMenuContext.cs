@@ -34,13 +34,12 @@ public class ExplorerMenuContext : BaseBean
 
     /// <summary>
     /// The rule is parsed once and cached. Later changes to When or Project do not reach the cached
-    /// rule.
+    /// rule. A missing When means GetRealRule returns null.
     /// </summary>
     public ContextExpression GetRealRule()
     {
-        if (realRule == null)
+        if (realRule == null && When != null)
         {
-            // Unlike the submenu version, this one has no null check on When.
             realRule = When.ToObject<ContextExpression>();
             realRule.project = Project;
         }
