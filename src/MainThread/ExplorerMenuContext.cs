@@ -48,7 +48,8 @@ public class ExplorerMenuContext : BaseBean
     }
 
     /// <summary>
-    /// Identity is Title, Group, Command and When. Submenus and Project are left out.
+    /// Identity is Title, Group, Command and When, compared by JSON value. Submenus and Project are
+    /// left out.
     /// </summary>
     public override bool Equals(object obj)
     {
@@ -59,7 +60,7 @@ public class ExplorerMenuContext : BaseBean
         return Title == other.Title &&
                Group == other.Group &&
                Command == other.Command &&
-               When == other.When;
+               JToken.DeepEquals(When, other.When);
     }
 
     /// <summary>
@@ -71,7 +72,7 @@ public class ExplorerMenuContext : BaseBean
         hash = hash * 23 + (Title != null ? Title.GetHashCode() : 0);
         hash = hash * 23 + (Group != null ? Group.GetHashCode() : 0);
         hash = hash * 23 + (Command != null ? Command.GetHashCode() : 0);
-        hash = hash * 23 + (When != null ? When.GetHashCode() : 0);
+        hash = hash * 23 + (When != null ? JToken.EqualityComparer.GetHashCode(When) : 0);
         return hash;
     }
     

@@ -426,9 +426,8 @@ namespace PriteDor.Extension.MainThread
             result = result * 23 + (Title != null ? Title.GetHashCode() : 0);
             result = result * 23 + (Group != null ? Group.GetHashCode() : 0);
             result = result * 23 + (this.Command != null ? this.Command.GetHashCode() : 0);
-            // When's hash is reference based while Equals compares When by value, so two equal
-            // contexts can hash differently.
-            result = result * 23 + (When != null ? When.GetHashCode() : 0);
+            // When is hashed by value, as Equals compares it.
+            result = result * 23 + (When != null ? JToken.EqualityComparer.GetHashCode(When) : 0);
             result = result * 23 + (_icon != null ? _icon.GetHashCode() : 0);
             return result;
         }

@@ -154,7 +154,7 @@ namespace PriteDor.Extension.MainThread
             return Title == other.Title &&
                    Group == other.Group &&
                    this.Command == other.Command &&
-                   this.When == other.When
+                   JToken.DeepEquals(When, other.When)
                    && _icon == other._icon;
         }
 
@@ -164,7 +164,7 @@ namespace PriteDor.Extension.MainThread
             result = result * 23 + (Title != null ? Title.GetHashCode() : 0);
             result = result * 23 + (Group != null ? Group.GetHashCode() : 0);
             result = result * 23 + (this.Command != null ? this.Command.GetHashCode() : 0);
-            result = result * 23 + (When != null ? When.GetHashCode() : 0);
+            result = result * 23 + (When != null ? JToken.EqualityComparer.GetHashCode(When) : 0);
             result = result * 23 + (_icon != null ? _icon.GetHashCode() : 0);
             return result;
         }
