@@ -164,7 +164,11 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
             }
 
             var configurationMap = args[0].ToObject<Dictionary<string, object>>();
-            if (configurationMap == null) return;
+            if (configurationMap == null)
+            {
+                sendResponseCallback.Invoke(null);
+                return;
+            }
 
 
             var configItems = new List<ConfigurationBaseItem>();
