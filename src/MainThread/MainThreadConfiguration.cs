@@ -36,6 +36,8 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
     /// </summary>
     private readonly Dictionary<string, string> _context = new Dictionary<string, string>();
 
+    private readonly object _saveLock = new object();
+
     public IReadOnlyDictionary<string, string> Context => _context;
 
     /// <summary>
@@ -79,6 +81,8 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
             var contentItem = _settingService.GetSettingContent().FirstOrDefault((item) => item.SettingKey.Equals(settingKey));
             if (contentItem != null)
             {
+                // Updates save one at a time, so two merges of one object setting keep both changes.
+                lock (_saveLock)
                 switch (contentItem.Type)
                 {
                     // Object settings are merged. Incoming properties overwrite stored ones, and
