@@ -190,11 +190,17 @@ namespace PriteDor.Extension.MainThread
             // 获取当前的工作区
             var workspaceInfo = WorkspaceManager.GetWorkspaceInfo();
             
-            PriteDorToolWindow.ShowToolWindow();
-            // This host learns of the chat view once, so that it sends the page.
-            WebviewBrowserManager.OnHostReady();
-
-            sendResponseCallback(null);
+            try
+            {
+                PriteDorToolWindow.ShowToolWindow();
+                // This host learns of the chat view once, so that it sends the page.
+                WebviewBrowserManager.OnHostReady();
+            }
+            finally
+            {
+                // Answered even when the window fails to show.
+                sendResponseCallback(null);
+            }
         }
     }
 }
