@@ -384,9 +384,9 @@ namespace PriteDor.Extension.MainThread
             }
         }
         /// <summary>
-        /// Prompts for a destination for an untitled file. Cancel closes and deletes the temp file;
-        /// confirm moves it there, adds it to a project and reopens it. The map entry is removed on
-        /// every path past the DTE check.
+        /// Prompts for a destination for an untitled file. Cancel leaves it as it is; confirm moves
+        /// it there, adds it to a project and reopens it. The map entry is removed on every other
+        /// path past the DTE check.
         /// </summary>
         private void HandleUntitledFileSave(string uriString, Action<JToken> sendResponseCallback)
         {
@@ -421,39 +421,9 @@ namespace PriteDor.Extension.MainThread
                     // 用户取消操作
                     if (saveDialog.ShowDialog() != DialogResult.OK || string.IsNullOrWhiteSpace(saveDialog.FileName))
                     {
-                        // Cancel, or an empty name, discards the untitled file completely, so a
-                        // later save of the same URI takes the regular path.
-                        try
-                        {
-                            // 关闭当前文档
-                            Document doc = PathUtils.ActivateDocument(dte, tempFilePath);
-                            if (doc != null)
-                            {
-                                // 关闭当前文档（不保存更改）
-                                doc.Close(vsSaveChanges.vsSaveChangesNo);
-                            }
-
-                            // 删除保存的临时文件
-                            if (File.Exists(tempFilePath))
-                            {
-                                // Deletion follows closing the document, so the editor no longer
-                                // holds the file open.
-                                File.Delete(tempFilePath);
-                            }
-
-                            // 移除映射关系
-                            untitledFileMaps.Remove(uriString);
-
-                            // False means the save did not happen; the untitled document is gone
-                            // either way.
-                            sendResponseCallback(false);
-                        }
-                        catch (Exception)
-                        {
-                            // 移除映射关系
-                            untitledFileMaps.Remove(uriString);
-                            sendResponseCallback(false);
-                        }
+                        // Cancel, or an empty name, saves nothing: the untitled document stays
+                        // open with its edits and its mapping, so a later save asks again.
+                        sendResponseCallback(false);
                         return;
                     }
 
@@ -468,6 +438,9 @@ namespace PriteDor.Extension.MainThread
                 if (!string.Equals(tempFilePath, filePath, StringComparison.OrdinalIgnoreCase))
                 {
                     // 移动文件
+                    // The editor's edits since creation are saved to the temp file first, so they
+                    // move with it; the editor is closed without saving below.
+                    PathUtils.ActivateDocument(dte, tempFilePath)?.Save("");
                     File.Move(tempFilePath, filePath);
 
                     // 将文件添加到解决方案的主项目中（如果存在）
