@@ -414,8 +414,7 @@ namespace PriteDor.Extension.MainThread
                     saveDialog.InitialDirectory = GetBaseDirectory(dte);
                     saveDialog.FileName = defaultFileName;
                     // With OverwritePrompt the user already agreed to replace an existing target,
-                    // but File.Move still throws if the target exists, which lands in the catch
-                    // and replies false.
+                    // so that target is deleted before the move.
                     saveDialog.OverwritePrompt = true;
 
                     // 用户取消操作
@@ -441,6 +440,8 @@ namespace PriteDor.Extension.MainThread
                     // The editor's edits since creation are saved to the temp file first, so they
                     // move with it; the editor is closed without saving below.
                     PathUtils.ActivateDocument(dte, tempFilePath)?.Save("");
+                    // File.Move throws on an existing target, which the user chose to replace.
+                    File.Delete(filePath);
                     File.Move(tempFilePath, filePath);
 
                     // 将文件添加到解决方案的主项目中（如果存在）
