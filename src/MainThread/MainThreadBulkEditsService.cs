@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.Composition;
 using PriteDor.Extension.MainThread.Editors.Model;
 using EnvDTE;
@@ -55,9 +56,11 @@ namespace PriteDor.Extension.MainThread
                 // key throws and the catch replies false.
                 string value = JsonConvert.DeserializeObject<Dictionary<string, object>>(args[0]?.ToString() ?? string.Empty)?["value"]?.ToString() ?? string.Empty;
                 WorkspaceEditDto workspaceEditDto = JsonConvert.DeserializeObject<WorkspaceEditDto>(value);
-                // Edits run in order against the live text, so earlier edits shift the positions
-                // of later ones in the same file.
-                foreach (var textEdit in workspaceEditDto.edits)
+                // Positions are given against the original text, so the edits run from the last
+                // position to the first and an edit never shifts one still to run; edits at the
+                // same position keep their given order in the text.
+                foreach (var textEdit in workspaceEditDto.edits.AsEnumerable().Reverse()
+                    .OrderByDescending(e => e.textEdit?.range?.startLineNumber).ThenByDescending(e => e.textEdit?.range?.startColumn))
                 {
                     string uriStr = textEdit.resourcePath;
                     if (!string.IsNullOrEmpty(uriStr))
