@@ -44,7 +44,7 @@ namespace PriteDor.Extension.MainThread
 
         /// <summary>
         /// Opens a file: URI, optionally focuses it, and replies with its editor id. Null for bad
-        /// args, a non-file or missing path; an exception sends no reply at all.
+        /// args, a non-file or missing path, a file that opens no window, or an exception.
         /// </summary>
         private void TryShowTextDocument(JArray args, Action<JToken> sendResponseCallback)
         {
@@ -62,7 +62,7 @@ namespace PriteDor.Extension.MainThread
                 string argsStr = args[0]?.ToString();
                 if (argsStr == null)
                     argsStr = string.Empty;
-                // The indexer throws when "external" is missing, which ends in the silent catch.
+                // The indexer throws when "external" is missing, and the catch replies null.
                 string uriStr = JsonConvert.DeserializeObject<Dictionary<string, string>>(argsStr)?["external"] ?? string.Empty;
 
                 // 提取选项参数
@@ -159,6 +159,7 @@ namespace PriteDor.Extension.MainThread
             }
             catch (Exception ex)
             {
+                sendResponseCallback(null);
             }
         }
 
