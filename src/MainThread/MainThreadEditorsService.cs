@@ -153,8 +153,8 @@ namespace PriteDor.Extension.MainThread
                     v.Activate();
                 }
 
-                // v.Document is read even when v is null, which throws into the silent catch.
-                string editorId = DocumentToExtHostDataConverter.GetEditorId(v, v.Document);
+                // A file that opens no window has no editor id, and null is sent.
+                string editorId = v == null ? null : DocumentToExtHostDataConverter.GetEditorId(v, v.Document);
                 sendResponseCallback(editorId);
             }
             catch (Exception ex)
