@@ -85,8 +85,8 @@ namespace PriteDor.Extension.MainThread
                     filePath = uri.LocalPath;
 
                     // The leading separator is cut so a rooted Windows path like /C:/a.txt becomes
-                    // C:/a.txt.
-                    if (filePath.StartsWith("/") || filePath.StartsWith("\\"))
+                    // C:/a.txt; a share path keeps its leading \\server.
+                    if (!uri.IsUnc && (filePath.StartsWith("/") || filePath.StartsWith("\\")))
                     {
                         filePath = filePath.TrimStart('/', '\\');
                     }
@@ -241,7 +241,7 @@ namespace PriteDor.Extension.MainThread
                     if (uri.Scheme.Equals("file", StringComparison.OrdinalIgnoreCase))
                     {
                         filePath = uri.LocalPath;
-                        if (filePath.StartsWith("/") || filePath.StartsWith("\\"))
+                        if (!uri.IsUnc && (filePath.StartsWith("/") || filePath.StartsWith("\\")))
                         {
                             filePath = filePath.TrimStart('/', '\\');
                         }
