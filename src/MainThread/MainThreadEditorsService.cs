@@ -91,7 +91,6 @@ namespace PriteDor.Extension.MainThread
                         filePath = filePath.TrimStart('/', '\\');
                     }
 
-                    filePath = Uri.UnescapeDataString(filePath);
                     // Characters invalid in paths are dropped rather than rejected, so the path
                     // may point somewhere other than the URI named.
                     filePath = new string(filePath.Where(c =>
@@ -246,7 +245,6 @@ namespace PriteDor.Extension.MainThread
                             filePath = filePath.TrimStart('/', '\\');
                         }
 
-                        filePath = Uri.UnescapeDataString(filePath);
                         filePath = new string(filePath.Where(c =>
                             !Path.GetInvalidPathChars().Contains(c)).ToArray());
 
