@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO;
+using System.Text.RegularExpressions;
 using PriteDor.Extension.Logging;
 using PriteDor.Extension.MyProject;
 using PriteDor.Extension.RPCProtocol;
@@ -122,13 +123,13 @@ namespace PriteDor.Extension.MainThread
                     // 检查是否需要排除
                     bool shouldInclude = !System.Linq.Enumerable.Any(excludePatterns, exclude =>
                     {
-                        // Excludes are plain substring tests on the full path, not globs; for
-                        // example "bin" drops every path containing "bin" anywhere.
+                        // Excludes are globs against the path below the workspace root, such as
+                        // "**/node_modules/**"; see IsExcluded.
                         if (string.IsNullOrEmpty(exclude))
                             return false;
                             
-                        // 检查路径是否包含排除模式
-                        return file.Contains(exclude);
+                        // 检查路径是否匹配排除模式
+                        return IsExcluded(workspacePath, file, exclude);
                     });
                     
                     return shouldInclude;
@@ -143,8 +144,8 @@ namespace PriteDor.Extension.MainThread
                         if (string.IsNullOrEmpty(exclude))
                             return false;
                             
-                        // 检查路径是否包含排除模式
-                        return dir.Contains(exclude);
+                        // 检查路径是否匹配排除模式
+                        return IsExcluded(workspacePath, dir, exclude);
                     });
                     
                     return shouldInclude;
@@ -175,6 +176,20 @@ namespace PriteDor.Extension.MainThread
                 Logger.Error(typeof(MainThreadWorkspace), $"File search failed: {ex.Message}");
                 sendResponseCallback(new JArray { });
             }
+        }
+
+        /// <summary>
+        /// True when the exclude glob matches the path below the workspace root, or one of its
+        /// folders, with forward slashes: "**/" spans any folders, "/**" anything below, "*" and
+        /// "?" stay within one name. So "**/bin" and "**/bin/**" both drop a\bin\b.dll.
+        /// </summary>
+        private static bool IsExcluded(string workspacePath, string path, string exclude)
+        {
+            string relativePath = path.Substring(workspacePath.Length).Replace('\\', '/').TrimStart('/');
+            string regex = Regex.Escape(exclude)
+                .Replace("/\\*\\*", "(/.*)?").Replace("\\*\\*/", "(.*/)?").Replace("\\*\\*", ".*")
+                .Replace("\\*", "[^/]*").Replace("\\?", "[^/]");
+            return Regex.IsMatch(relativePath, "^" + regex + "(/|$)");
         }
 
         /// <summary>
