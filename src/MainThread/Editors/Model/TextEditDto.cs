@@ -70,20 +70,24 @@ namespace PriteDor.Extension.MainThread.Editors.Model
             public bool? keepWhitespace { get; set; }
             
             /// <summary>
-            /// Returns the start line number itself, not a character offset; the document argument
-            /// is not used.
+            /// Character offset of the range's start in the document, as EditPoint.AbsoluteCharOffset
+            /// counts it: 1 for the first character, each line break one character.
             /// </summary>
             public int GetStartOffset(Document document)
             {
-                return range.startLineNumber;
+                EditPoint point = (document.Object("TextDocument") as TextDocument).CreateEditPoint();
+                point.MoveToLineAndOffset(range.startLineNumber, range.startColumn);
+                return point.AbsoluteCharOffset;
             }
 
             /// <summary>
-            /// Likewise returns the end line number, and the document is not used.
+            /// Likewise the character offset of the range's end.
             /// </summary>
             public int GetEndOffset(Document document)
             {
-                return range.endLineNumber;
+                EditPoint point = (document.Object("TextDocument") as TextDocument).CreateEditPoint();
+                point.MoveToLineAndOffset(range.endLineNumber, range.endColumn);
+                return point.AbsoluteCharOffset;
             }
         }
 
