@@ -364,7 +364,9 @@ namespace PriteDor.Extension.MainThread
             }
 
             var docInfo = JsonConvert.DeserializeObject<Dictionary<string, object>>(args[0].ToString());
-            string uriStr = docInfo?["external"] as string ?? string.Empty;
+            // An absent "external" key, like a non-string one, becomes empty rather than throwing
+            // here with no reply.
+            string uriStr = (docInfo?.TryGetValue("external", out var external) == true ? external : null) as string ?? string.Empty;
             string normalizedUri = PathUtils.HandlePath(uriStr); // 使用工具类
 
             // 确保路径使用反斜杠
