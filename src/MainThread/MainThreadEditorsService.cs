@@ -44,7 +44,7 @@ namespace PriteDor.Extension.MainThread
 
         /// <summary>
         /// Opens a file: URI, optionally focuses it, and replies with its editor id. Null for bad
-        /// args, a non-file or missing path; an exception sends no reply at all.
+        /// args, a non-file or missing path, a file that opens no window, or an exception.
         /// </summary>
         private void TryShowTextDocument(JArray args, Action<JToken> sendResponseCallback)
         {
@@ -62,7 +62,7 @@ namespace PriteDor.Extension.MainThread
                 string argsStr = args[0]?.ToString();
                 if (argsStr == null)
                     argsStr = string.Empty;
-                // The indexer throws when "external" is missing, which ends in the silent catch.
+                // The indexer throws when "external" is missing, and the catch replies null.
                 string uriStr = JsonConvert.DeserializeObject<Dictionary<string, string>>(argsStr)?["external"] ?? string.Empty;
 
                 // 提取选项参数
@@ -85,13 +85,12 @@ namespace PriteDor.Extension.MainThread
                     filePath = uri.LocalPath;
 
                     // The leading separator is cut so a rooted Windows path like /C:/a.txt becomes
-                    // C:/a.txt.
-                    if (filePath.StartsWith("/") || filePath.StartsWith("\\"))
+                    // C:/a.txt; a share path keeps its leading \\server.
+                    if (!uri.IsUnc && (filePath.StartsWith("/") || filePath.StartsWith("\\")))
                     {
                         filePath = filePath.TrimStart('/', '\\');
                     }
 
-                    filePath = Uri.UnescapeDataString(filePath);
                     // Characters invalid in paths are dropped rather than rejected, so the path
                     // may point somewhere other than the URI named.
                     filePath = new string(filePath.Where(c =>
@@ -153,12 +152,13 @@ namespace PriteDor.Extension.MainThread
                     v.Activate();
                 }
 
-                // v.Document is read even when v is null, which throws into the silent catch.
-                string editorId = DocumentToExtHostDataConverter.GetEditorId(v, v.Document);
+                // A file that opens no window has no editor id, and null is sent.
+                string editorId = v == null ? null : DocumentToExtHostDataConverter.GetEditorId(v, v.Document);
                 sendResponseCallback(editorId);
             }
             catch (Exception ex)
             {
+                sendResponseCallback(null);
             }
         }
 
@@ -240,12 +240,11 @@ namespace PriteDor.Extension.MainThread
                     if (uri.Scheme.Equals("file", StringComparison.OrdinalIgnoreCase))
                     {
                         filePath = uri.LocalPath;
-                        if (filePath.StartsWith("/") || filePath.StartsWith("\\"))
+                        if (!uri.IsUnc && (filePath.StartsWith("/") || filePath.StartsWith("\\")))
                         {
                             filePath = filePath.TrimStart('/', '\\');
                         }
 
-                        filePath = Uri.UnescapeDataString(filePath);
                         filePath = new string(filePath.Where(c =>
                             !Path.GetInvalidPathChars().Contains(c)).ToArray());
 
