@@ -440,8 +440,9 @@ namespace PriteDor.Extension.MainThread
                 {
                     // 移动文件
                     // The editor's edits since creation are saved to the temp file first, so they
-                    // move with it; the editor is closed without saving below.
-                    PathUtils.ActivateDocument(dte, tempFilePath)?.Save("");
+                    // move with it; the same document is closed without saving below.
+                    Document doc = PathUtils.ActivateDocument(dte, tempFilePath);
+                    doc?.Save("");
                     // File.Move throws on an existing target, which the user chose to replace.
                     File.Delete(filePath);
                     File.Move(tempFilePath, filePath);
@@ -471,7 +472,6 @@ namespace PriteDor.Extension.MainThread
                     }
 
                     // 关闭当前文档（不保存更改）
-                    Document doc = PathUtils.ActivateDocument(dte, tempFilePath);
                     // The editor window still points at the old temp path after the move, so it is
                     // closed without saving and the new path is opened.
                     if (doc != null)
