@@ -70,7 +70,7 @@ namespace PriteDor.Extension.Menu
         {
             for (var i = 0; i < this.previousNumItems; i++)
             {
-                var menuCommandID = new CommandID(new Guid("5eda21d5-6747-4b1a-88eb-31c4c52b0fad"), this.baseID + i);
+                var menuCommandID = new CommandID(OpenChat.CommandSet, this.baseID + i);
                 var menuCommand = this._commandService.FindCommand(menuCommandID);
                 if (null != menuCommand)
                     this._commandService.RemoveCommand(menuCommand);
@@ -79,7 +79,7 @@ namespace PriteDor.Extension.Menu
             for (var i = 0; i < this.numItems; i++)
             {
                 //Create the command for the menu item.
-                var menuCommandID = new CommandID(new Guid("5eda21d5-6747-4b1a-88eb-31c4c52b0fad"), this.baseID + i);
+                var menuCommandID = new CommandID(OpenChat.CommandSet, this.baseID + i);
                 var menuItem = new OleMenuCommand(new System.EventHandler(this.ExecMenuHandleAsync), menuCommandID);
                 menuItem.BeforeQueryStatus += new EventHandler(this.OnMRUQueryStatus);
                 this._commandService.AddCommand(menuItem);

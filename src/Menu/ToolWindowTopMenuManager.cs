@@ -57,7 +57,7 @@ namespace PriteDor.Extension.Menu
         {
             // The commands of an earlier list are removed first, so that this list replaces it
             // (AddCommand throws on an ID already registered).
-            for (int i = 0; _commandService.FindCommand(new CommandID(new Guid("8FFC1F5E-07B5-4D27-ABB6-0A221A1373C3"), baseID + i)) is MenuCommand command; ++i)
+            for (int i = 0; _commandService.FindCommand(new CommandID(ToolbarButtonCommand.CommandSet, baseID + i)) is MenuCommand command; ++i)
             {
                 _commandService.RemoveCommand(command);
             }
@@ -65,7 +65,7 @@ namespace PriteDor.Extension.Menu
             for (int i = 0; i < s_numItems; ++i)
             {
                 // Create the command for the menu item.
-                CommandID menuCommandID = new CommandID(new Guid("8FFC1F5E-07B5-4D27-ABB6-0A221A1373C3"), baseID + i);
+                CommandID menuCommandID = new CommandID(ToolbarButtonCommand.CommandSet, baseID + i);
                 OleMenuCommand menuItem = new OleMenuCommand(OnMRUExec, menuCommandID);
                 menuItem.BeforeQueryStatus += OnMRUQueryStatus;
                 _commandService.AddCommand(menuItem);
