@@ -270,7 +270,7 @@ namespace PriteDor.Extension.Menu
                 {
                     string itemType = item.Properties.Item("ItemType")?.Value?.ToString();
                     // Either the literal "folder" or this kind GUID marks a folder.
-                    if (itemType == "folder" || itemType == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+                    if (itemType == "folder" || itemType == ProjectKinds.vsProjectKindSolutionFolder)
                     {
                         return true;
                     }

@@ -652,7 +652,7 @@ namespace PriteDor.Extension.MyProject
                 if (dte.Solution != null && string.IsNullOrEmpty(dte.Solution.FullName))
                 {
                     // 尝试通过解决方案资源管理器获取文件夹路径
-                    var window = dte.Windows.Item("{3AE79031-E1BC-11D0-8F78-00A0C9110057}");
+                    var window = dte.Windows.Item(EnvDTE.Constants.vsWindowKindSolutionExplorer);
                     if (window != null)
                     {
                         var hierarchy = window.Object as UIHierarchy;

@@ -37,8 +37,8 @@ namespace PriteDor
     [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     [ProvideMenuResource("Menus.ctmenu", 1)]
     [ProvideAutoLoad(UIContextGuids80.SolutionExists, PackageAutoLoadFlags.BackgroundLoad)]
-    [ProvideAutoLoad("{E80EF1CB-6D64-4609-8FAA-FEACFD3BC89F}", PackageAutoLoadFlags.BackgroundLoad)]
-    [ProvideToolWindow(typeof(PriteDorToolWindow), Style = VsDockStyle.Tabbed, Orientation = ToolWindowOrientation.Right, Window = "{B1E99781-AB81-11D0-B683-00AA00A3EE26}", Transient = false)]
+    [ProvideAutoLoad(VSConstants.UICONTEXT.ShellInitialized_string, PackageAutoLoadFlags.BackgroundLoad)]
+    [ProvideToolWindow(typeof(PriteDorToolWindow), Style = VsDockStyle.Tabbed, Orientation = ToolWindowOrientation.Right, Window = ToolWindowGuids80.Toolbox, Transient = false)]
     // Provide tool window using new attribute cascade (v14 style)
     [ProvideToolWindow(
         typeof(PriteDor.Extension.MainThread.Terminal.TerminalToolWindow),
@@ -46,7 +46,7 @@ namespace PriteDor
         Style = VsDockStyle.Tabbed,
         Window = "3000",
         MultiInstances = true)]
-    [ProvideToolWindowVisibility(typeof(PriteDorToolWindow), "{B1E99781-AB81-11D0-B683-00AA00A3EE26}")]
+    [ProvideToolWindowVisibility(typeof(PriteDorToolWindow), ToolWindowGuids80.Toolbox)]
     [Guid(PackageGuidString)]
     public sealed class PriteDorPackage : AsyncPackage
     {
