@@ -134,7 +134,7 @@ namespace PriteDor.Extension.InlineCompletion.Core
             
             // Bit 2 of the proposal flags asks for a follow-up suggestion at the caret right after
             // acceptance; the request carries no completion state.
-            if (((int)originalProposal.Flags & 2) != 0)
+            if ((originalProposal.Flags & ProposalFlags.QueueProposalRequestOnCommit) != 0)
             {
                 var currentPosition = _instance.View.Caret.Position;
                 _instance.EnqueueProposal(currentPosition.VirtualBufferPosition, completionState: null, scenario: CompletionScenario.CompletedProposal);
