@@ -110,7 +110,7 @@ namespace PriteDor.Extension.Menu
                 // is unset.
                 if (index >= 0 && index < this.mruList?.Count)
                 {
-                    var mruitem = (db.QuickPickItem)this.mruList[index];
+                    var mruitem = this.mruList[index];
                     menuItem.Text = mruitem.Label;
                     menuItem.Enabled = true;
                     menuItem.Visible = true;
@@ -134,7 +134,7 @@ namespace PriteDor.Extension.Menu
                 var index = menuItem.CommandID.ID == this.baseID ? 0 : menuItem.CommandID.ID - this.baseID;
                 if (index >= 0 && index < this.mruList?.Count)
                 {
-                    var mruitem = (db.QuickPickItem)this.mruList[index];
+                    var mruitem = this.mruList[index];
                     // The click reports the item's Handle, not its position in the menu.
                     this.onMenuClick?.Invoke(mruitem.Handle);
                 }
