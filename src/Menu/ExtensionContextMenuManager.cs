@@ -13,7 +13,7 @@ using System.Windows.Controls;
 
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
-using db = PriteDor.Extension.MainThread.quickopen;
+using quickopen = PriteDor.Extension.MainThread.quickopen;
 
 namespace PriteDor.Extension.Menu
 {
@@ -29,7 +29,7 @@ namespace PriteDor.Extension.Menu
         private OleMenuCommandService _commandService;
         public Func<int, int> onMenuClick;
         public Func<bool> onMenuBeforeOpen;
-        private List<db.QuickPickItem> mruList;
+        private List<quickopen.QuickPickItem> mruList;
         private int numItems { get; set; }
         private int previousNumItems { get; set; }
         private int baseID = 0x0BAE;
@@ -49,14 +49,14 @@ namespace PriteDor.Extension.Menu
         /// A null list leaves the current menu and callbacks unchanged; an empty list removes every
         /// item.
         /// </summary>
-        public void SetMenuList(List<db.QuickPickItem> list, Func<int, int> onMenuClick, Func<bool> onMenuBeforOpen)
+        public void SetMenuList(List<quickopen.QuickPickItem> list, Func<int, int> onMenuClick, Func<bool> onMenuBeforeOpen)
         {
             if (list == null)
                 return;
             this.mruList = list;
             this.numItems = list.Count;
             this.onMenuClick = onMenuClick;
-            this.onMenuBeforeOpen = onMenuBeforOpen;
+            this.onMenuBeforeOpen = onMenuBeforeOpen;
             this.InitMRUMenu();
            
         }
