@@ -74,14 +74,14 @@ namespace PriteDor.Extension.InlineCompletion.Provider
 
                 // 按照 Full Context 模式处理
                 var currentLine = caretPosition.GetContainingLine();
-                var ln = currentLine.LineNumber;
+                var lineNumber = currentLine.LineNumber;
                 // The caret offset inside the line, zero-based; the host position below is
                 // one-based, so caret 4 chars into line 9 (0-based) becomes line 10, column 5.
-                var cn = caretPosition.Position - currentLine.Start.Position;
+                var caretColumn = caretPosition.Position - currentLine.Start.Position;
                 var position = new Position
                 {
-                    LineNumber = ln + 1,
-                    Column = cn + 1
+                    LineNumber = lineNumber + 1,
+                    Column = caretColumn + 1
                 };
 
                 // Host trigger kind: 1 for an explicit invocation, 0 for everything else.
@@ -127,7 +127,7 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                     string processedInsertText = ProcessInsertText(
                         completionItem.InsertText,
                         currentLine.GetText(),
-                        cn,
+                        caretColumn,
                         textView.Options.GetOptionValue(DefaultOptions.TabSizeOptionId));
 
                     // Processing can strip everything when the suggestion equals what is already
@@ -331,23 +331,23 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                 .Trim('\r', '\n');
 
             // Get current line text up to the caret, where the edit starts, without leading spaces and line breaks
-            var textAfterCursor = currentLineText.Substring(0, caretColumn).TrimStart(' ').Trim('\r', '\n');
+            var textBeforeCaret = currentLineText.Substring(0, caretColumn).TrimStart(' ').Trim('\r', '\n');
 
             // Calculate processed first line: remove prefix that matches the current line text
             string processedFirstLine;
-            if (firstLine == textAfterCursor)
+            if (firstLine == textBeforeCaret)
             {
                 // Exact match, remove everything
                 processedFirstLine = "";
             }
             else
             {
-                // Find common prefix between firstLine and textAfterCursor
+                // Find common prefix between firstLine and textBeforeCaret
                 int commonPrefixLength = 0;
-                int minLength = Math.Min(firstLine.Length, textAfterCursor.Length);
+                int minLength = Math.Min(firstLine.Length, textBeforeCaret.Length);
                 for (int i = 0; i < minLength; i++)
                 {
-                    if (firstLine[i] == textAfterCursor[i])
+                    if (firstLine[i] == textBeforeCaret[i])
                     {
                         commonPrefixLength++;
                     }
@@ -358,10 +358,10 @@ namespace PriteDor.Extension.InlineCompletion.Provider
                 }
 
                 // Remove common prefix from firstLine
-                var prefixToRemove = firstLine.Substring(commonPrefixLength);
+                var remainingText = firstLine.Substring(commonPrefixLength);
 
                 // Keep the indentation after the caret, which the edit replaces, when only spaces precede the caret, then append the remaining text
-                processedFirstLine = currentLineText.Substring(0, textAfterCursor.Length == 0 ? Math.Max(0, currentLineIndentation - caretColumn) : 0) + prefixToRemove;
+                processedFirstLine = currentLineText.Substring(0, textBeforeCaret.Length == 0 ? Math.Max(0, currentLineIndentation - caretColumn) : 0) + remainingText;
             }
 
             // Build processed lines array
