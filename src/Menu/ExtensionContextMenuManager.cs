@@ -13,7 +13,7 @@ using System.Windows.Controls;
 
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
-using db = PriteDor.Extension.MainThread.quickopen;
+using quickopen = PriteDor.Extension.MainThread.quickopen;
 
 namespace PriteDor.Extension.Menu
 {
@@ -29,7 +29,7 @@ namespace PriteDor.Extension.Menu
         private OleMenuCommandService _commandService;
         public Func<int, int> onMenuClick;
         public Func<bool> onMenuBeforeOpen;
-        private List<db.QuickPickItem> mruList;
+        private List<quickopen.QuickPickItem> mruList;
         private int numItems { get; set; }
         private int previousNumItems { get; set; }
         private int baseID = 0x0BAE;
@@ -49,14 +49,14 @@ namespace PriteDor.Extension.Menu
         /// A null list leaves the current menu and callbacks unchanged; an empty list removes every
         /// item.
         /// </summary>
-        public void SetMenuList(List<db.QuickPickItem> list, Func<int, int> onMenuClick, Func<bool> onMenuBeforOpen)
+        public void SetMenuList(List<quickopen.QuickPickItem> list, Func<int, int> onMenuClick, Func<bool> onMenuBeforeOpen)
         {
             if (list == null)
                 return;
             this.mruList = list;
             this.numItems = list.Count;
             this.onMenuClick = onMenuClick;
-            this.onMenuBeforeOpen = onMenuBeforOpen;
+            this.onMenuBeforeOpen = onMenuBeforeOpen;
             this.InitMRUMenu();
            
         }
@@ -70,7 +70,7 @@ namespace PriteDor.Extension.Menu
         {
             for (var i = 0; i < this.previousNumItems; i++)
             {
-                var menuCommandID = new CommandID(new Guid("5eda21d5-6747-4b1a-88eb-31c4c52b0fad"), this.baseID + i);
+                var menuCommandID = new CommandID(OpenChat.CommandSet, this.baseID + i);
                 var menuCommand = this._commandService.FindCommand(menuCommandID);
                 if (null != menuCommand)
                     this._commandService.RemoveCommand(menuCommand);
@@ -79,7 +79,7 @@ namespace PriteDor.Extension.Menu
             for (var i = 0; i < this.numItems; i++)
             {
                 //Create the command for the menu item.
-                var menuCommandID = new CommandID(new Guid("5eda21d5-6747-4b1a-88eb-31c4c52b0fad"), this.baseID + i);
+                var menuCommandID = new CommandID(OpenChat.CommandSet, this.baseID + i);
                 var menuItem = new OleMenuCommand(new System.EventHandler(this.ExecMenuHandleAsync), menuCommandID);
                 menuItem.BeforeQueryStatus += new EventHandler(this.OnMRUQueryStatus);
                 this._commandService.AddCommand(menuItem);
@@ -110,7 +110,7 @@ namespace PriteDor.Extension.Menu
                 // is unset.
                 if (index >= 0 && index < this.mruList?.Count)
                 {
-                    var mruitem = (db.QuickPickItem)this.mruList[index];
+                    var mruitem = this.mruList[index];
                     menuItem.Text = mruitem.Label;
                     menuItem.Enabled = true;
                     menuItem.Visible = true;
@@ -134,7 +134,7 @@ namespace PriteDor.Extension.Menu
                 var index = menuItem.CommandID.ID == this.baseID ? 0 : menuItem.CommandID.ID - this.baseID;
                 if (index >= 0 && index < this.mruList?.Count)
                 {
-                    var mruitem = (db.QuickPickItem)this.mruList[index];
+                    var mruitem = this.mruList[index];
                     // The click reports the item's Handle, not its position in the menu.
                     this.onMenuClick?.Invoke(mruitem.Handle);
                 }
