@@ -94,7 +94,7 @@ namespace PriteDor.Extension.MainThread
                 string suggestedName = "untitled";
 
                 // 使用公共类方法获取后缀
-                string suffix = LanguageUtils.GetGfSpLanguageSuffix(language);
+                string suffix = LanguageUtils.GetLanguageSuffix(language);
                 // With no known suffix the name stays "untitled" with no extension.
                 if (!string.IsNullOrEmpty(suffix))
                 {

@@ -6,7 +6,7 @@ namespace PriteDor.Extension.Utilities
         /// The file extension, without its dot, for a language id; empty when none is known.
         /// The reverse of the converter's file-extension-to-language map.
         /// </summary>
-        public static string GetGfSpLanguageSuffix(string language)
+        public static string GetLanguageSuffix(string language)
         {
             switch (language?.ToLowerInvariant())
             {
