@@ -54,7 +54,7 @@ namespace PriteDor.Extension.Utilities
         /// 输入: "$(icon1)$(icon2)$(icon3) Hello World"
         /// 输出: (["icon1","icon2","icon3"], "Hello World")
         /// </example>
-        public static Tuple<List<string>, string> TraitIconAndText(string text)
+        public static Tuple<List<string>, string> ExtractIconAndText(string text)
         {
             var foundIcons = new List<string>();
             // 多次匹配 $(icon) 形式图标
