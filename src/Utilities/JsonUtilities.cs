@@ -18,10 +18,10 @@ namespace PriteDor.Extension.Utilities
         /// <summary>
         /// 把对象序列化json
         /// </summary>
-        /// <param name="json">对象</param>
+        /// <param name="value">对象</param>
         /// <param name="isIgnoreNullValue">isIgnoreNullValue</param>
         /// <returns>序列化后的字符串</returns>
-        public static string SerializeObject(object json, bool isIgnoreNullValue = false)
+        public static string SerializeObject(object value, bool isIgnoreNullValue = false)
         {
             try
             {
@@ -32,7 +32,7 @@ namespace PriteDor.Extension.Utilities
                     // null.
                     setting.NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore;
                 }
-                return Newtonsoft.Json.JsonConvert.SerializeObject(json, setting);
+                return Newtonsoft.Json.JsonConvert.SerializeObject(value, setting);
             }
             catch (Newtonsoft.Json.JsonException)
             {
