@@ -41,15 +41,14 @@ namespace PriteDor.Extension.UI.AdvanceSetting.Controls
             InitializeComponent();
 
             // 初始化ViewModel
-            var viewModel = new StringInputViewModel();
-            DataContext = viewModel;
+            DataContext = new StringInputViewModel();
 
             // 监听值变更事件
-            if (DataContext is StringInputViewModel vm)
+            if (DataContext is StringInputViewModel viewModel)
             {
                 // The control subscribes once for its lifetime and never unsubscribes, so the view
                 // model must not outlive the control in unexpected ways.
-                vm.ValueChanged += OnValueChanged;
+                viewModel.ValueChanged += OnValueChanged;
             }
         }
 
