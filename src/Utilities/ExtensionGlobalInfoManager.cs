@@ -146,7 +146,7 @@ namespace PriteDor.Extension.Utilities
                 var menuItems = new[]
                 {
                     // 工具栏按钮
-                    new { Guid = new Guid("{8FFC1F5E-07B5-4D27-ABB6-0A221A1373C3}"), Id = 256, Key = "MyToolbar" },
+                    new { Guid = ToolbarButtonCommand.CommandSet, Id = ToolbarButtonCommand.CommandId, Key = "MyToolbar" },
                     // 顶级菜单
                     new { Guid = new Guid("{5eda21d5-6747-4b1a-88eb-31c4c52b0fad}"), Id = 4129, Key = "TopLevelMenu" },
                     // 右键菜单explorer
