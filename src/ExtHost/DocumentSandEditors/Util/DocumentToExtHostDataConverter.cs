@@ -340,7 +340,7 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
             modelChangedEvent.Eol = GetTextBufferLineEnding(e.After);
 
             // Get version ID from the snapshot after the change
-            modelChangedEvent.VersionId = (object)e.AfterVersion.VersionNumber;
+            modelChangedEvent.VersionId = e.AfterVersion.VersionNumber;
 
             // Set undo/redo state
             modelChangedEvent.IsRedoing = e.EditTag != null && e.EditTag.ToString().Contains("Redo");
@@ -453,7 +453,7 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
             modelChangedEvent.Eol = GetTextBufferLineEnding(e.After);
 
             // Get version ID from the snapshot after the change
-            modelChangedEvent.VersionId = (object)e.AfterVersion.VersionNumber;
+            modelChangedEvent.VersionId = e.AfterVersion.VersionNumber;
 
             // Set undo/redo state
             modelChangedEvent.IsRedoing = e.EditTag != null && e.EditTag.ToString().Contains("Redo");
@@ -797,7 +797,7 @@ namespace PriteDor.Extension.ExtHost.DocumentSandEditors.Util
                         var endPoint = textDocument.EndPoint;
                         // EditPoint.GetText returns the text from the start point to the end
                         // point.
-                        return startPoint.GetText((object)endPoint);
+                        return startPoint.GetText(endPoint);
                     }
                     catch
                     {
