@@ -237,8 +237,7 @@ namespace PriteDor.Extension.Fusion
 
         private string GetStartFile(JObject config, string currentDirectory)
         {
-            var startFile = Path.Combine(currentDirectory, "Resources", "fusion-win-x64.exe");
-            return startFile;
+            return Path.Combine(currentDirectory, "Resources", "fusion-win-x64.exe");
         }
 
         /// <summary>

@@ -22,8 +22,7 @@ namespace PriteDor.Extension.ExtHost.EditorTabs
         /// </summary>
         public bool CheckNeedUpdate(EditorTabGroupDto other)
         {
-            bool result = other.isActive != this.isActive || other.viewColumn != this.viewColumn;
-            return result;
+            return other.isActive != this.isActive || other.viewColumn != this.viewColumn;
         }
     }
 }
