@@ -74,8 +74,6 @@ namespace PriteDor.Extension.RPCProtocol
                         }
                         break;
                 }
-
-                var msg = message[ "type" ]?.ToObject<RPCProtocolType>();
             }
             catch ( Exception )
             {
