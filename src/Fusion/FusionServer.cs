@@ -316,7 +316,7 @@ namespace PriteDor.Extension.Fusion
         public void Init()
         {
             RpcChannelReady();
-            InitToolWinodow();
+            InitToolWindow();
             if (Interlocked.Exchange(ref m_initialized, 1) == 0)
             {
                 _ = Task.Run(BackgroundRpcWriterLoopAsync);
@@ -329,14 +329,14 @@ namespace PriteDor.Extension.Fusion
         /// Finds or creates the tool window only when a valid workspace exists; otherwise it stays
         /// null and Init can be called again later.
         /// </summary>
-        private void InitToolWinodow()
+        private void InitToolWindow()
         {
             var info = WorkspaceManager.GetWorkspaceInfo(false);
             if (this.ToolWindow == null)
             {
                 if (info != null && info.IsValid())
                 {
-                    ThreadHelper.ThrowIfNotOnUIThread(nameof(InitToolWinodow));
+                    ThreadHelper.ThrowIfNotOnUIThread(nameof(InitToolWindow));
                     this.ToolWindow = PriteDorPackage.Instance.FindToolWindow(typeof(PriteDorToolWindow), 0, true) as PriteDorToolWindow;
                 }
             }
@@ -413,8 +413,8 @@ namespace PriteDor.Extension.Fusion
                     return null;
                 }
 
-                var textEditor = ((IComponentModel)Package.GetGlobalService(typeof(SComponentModel))).GetService<IVsEditorAdaptersFactoryService>();
-                var wpfTextView = textEditor.GetWpfTextView(vsTextView);
+                var editorAdaptersFactory = ((IComponentModel)Package.GetGlobalService(typeof(SComponentModel))).GetService<IVsEditorAdaptersFactoryService>();
+                var wpfTextView = editorAdaptersFactory.GetWpfTextView(vsTextView);
 
                 if (wpfTextView != null && EditorWindowValidator.IsValidCodeEditor(wpfTextView))
                 {
@@ -580,7 +580,7 @@ namespace PriteDor.Extension.Fusion
         /// Restarts the process at most MaxRestartCount times in total per instance, and only while
         /// some instance is alive.
         /// </summary>
-        private void OnProcessExited(object Sender, EventArgs e)
+        private void OnProcessExited(object sender, EventArgs e)
         {
             // 确保只执行一次退出处理
             lock (_processLock)
