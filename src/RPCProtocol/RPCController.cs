@@ -71,7 +71,7 @@ namespace PriteDor.Extension.RPCProtocol
             }
             else
             {
-                HandleRequestLocaleService( req, sendResponseCallback );
+                HandleRequestLocalService( req, sendResponseCallback );
             }
         }
 
@@ -113,7 +113,7 @@ namespace PriteDor.Extension.RPCProtocol
         /// Requests for an unmapped rpcId or an unregistered proxy name get no response at all, so
         /// the caller's pending entry stays open.
         /// </summary>
-        private void HandleRequestLocaleService( RPCProtocolReq req, Action<JToken> sendResponseCallback )
+        private void HandleRequestLocalService( RPCProtocolReq req, Action<JToken> sendResponseCallback )
         {
             if ( localRpcServices.TryGetValue( req.rpcId, out var localRpcServiceStr ) )
             {
@@ -188,7 +188,7 @@ namespace PriteDor.Extension.RPCProtocol
             {
                 return;
             }
-            var reqId = GeneratorReqId();
+            var reqId = GenerateReqId();
             var rpcRequest = new RPCProtocolReq
             {
                 name = name,
@@ -236,9 +236,9 @@ namespace PriteDor.Extension.RPCProtocol
             {
                 if ( value is JObject obj )
                 {
-                    var iidToken = obj[ "nid" ];
+                    var nidToken = obj[ "nid" ];
                     var sidToken = obj[ "sid" ];
-                    if ( iidToken != null && sidToken != null && int.TryParse( iidToken.ToString(), out var rpcId ) && !string.IsNullOrEmpty( sidToken.ToString() ) )
+                    if ( nidToken != null && sidToken != null && int.TryParse( nidToken.ToString(), out var rpcId ) && !string.IsNullOrEmpty( sidToken.ToString() ) )
                     {
                         localRpcServices[ rpcId ] = sidToken.ToString();
                     }
@@ -250,9 +250,9 @@ namespace PriteDor.Extension.RPCProtocol
                 if ( value is JObject obj )
                 {
                     var sidToken = obj[ "sid" ];
-                    var iidToken = obj[ "nid" ];
+                    var nidToken = obj[ "nid" ];
 
-                    if ( iidToken != null && sidToken != null && int.TryParse( iidToken.ToString(), out var rpcId ) && !string.IsNullOrEmpty( sidToken.ToString() ) )
+                    if ( nidToken != null && sidToken != null && int.TryParse( nidToken.ToString(), out var rpcId ) && !string.IsNullOrEmpty( sidToken.ToString() ) )
                     {
                         remoteRpcServices[ sidToken.ToString() ] = rpcId;
                     }
@@ -264,7 +264,7 @@ namespace PriteDor.Extension.RPCProtocol
         /// Ids start at 0 and increase by one per request. Unchecked int arithmetic wraps to
         /// negative after int.MaxValue.
         /// </summary>
-        private int GeneratorReqId()
+        private int GenerateReqId()
         {
             return Interlocked.Increment( ref reqId ) - 1;
         }
