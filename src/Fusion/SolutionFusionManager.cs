@@ -21,11 +21,11 @@ namespace PriteDor.Extension.Fusion
 
         public static IFusionServer GetFusionServer()
         {
-            var _currentSolution = SolutionHelper.GetCurrentSolution();
+            var currentSolution = SolutionHelper.GetCurrentSolution();
 
             // A null solution means no solution is open, for example a folder view or an empty
             // IDE.
-            if (_currentSolution == null)
+            if (currentSolution == null)
             {
                 if (_globalFusionServer != null)
                 {
@@ -47,7 +47,7 @@ namespace PriteDor.Extension.Fusion
             }
             
             // 是否有缓存fusion server, 没有则寻找一个空闲
-            if (!_fusionServers.ContainsKey(_currentSolution))
+            if (!_fusionServers.ContainsKey(currentSolution))
             {
                 IFusionServer fusion = null;
                 // 否则是否存在全局的fusion server
@@ -69,9 +69,9 @@ namespace PriteDor.Extension.Fusion
                        fusion = MefBootstrapper.Resolve<IFusionServer>();
                     }
                 }
-                _fusionServers.Add(_currentSolution, fusion);
+                _fusionServers.Add(currentSolution, fusion);
             }
-            return _fusionServers[_currentSolution];
+            return _fusionServers[currentSolution];
         }
         
         /// <summary>
@@ -80,8 +80,8 @@ namespace PriteDor.Extension.Fusion
         /// </summary>
         public static void DeleteFusionServer()
         {
-            var _currentSolution = SolutionHelper.GetCurrentSolution();
-            if (_currentSolution == null)
+            var currentSolution = SolutionHelper.GetCurrentSolution();
+            if (currentSolution == null)
             {
                 if (_globalFusionServer != null)
                 {
@@ -101,10 +101,10 @@ namespace PriteDor.Extension.Fusion
                 }
             }
 
-            if (_fusionServers.ContainsKey(_currentSolution))
+            if (_fusionServers.ContainsKey(currentSolution))
             {
-                var fusion = _fusionServers[_currentSolution];
-                _fusionServers.Remove(_currentSolution);
+                var fusion = _fusionServers[currentSolution];
+                _fusionServers.Remove(currentSolution);
                 fusion?.Dispose();                
             }
         }
