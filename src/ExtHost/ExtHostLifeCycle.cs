@@ -77,12 +77,12 @@ namespace PriteDor.Extension.ExtHost
             if (settingService != null)
             {
                 try{
-                    var ccContentJson = GetConfigContentJson(settingService, localSettingStorage);
-                    if (!string.IsNullOrEmpty(ccContentJson))
+                    var configContentJson = GetConfigContentJson(settingService, localSettingStorage);
+                    if (!string.IsNullOrEmpty(configContentJson))
                     {
                         // A parsed value that is not an object (for example an array) becomes an
                         // empty object.
-                        confContent = JToken.Parse(ccContentJson) as JObject ?? new JObject();
+                        confContent = JToken.Parse(configContentJson) as JObject ?? new JObject();
                     }
                 }
                 catch (Exception)
@@ -124,23 +124,23 @@ namespace PriteDor.Extension.ExtHost
                 return string.Empty;
             }
 
-            foreach (var wsi in contentItemList)
+            foreach (var settingItem in contentItemList)
             {
-                if (string.IsNullOrEmpty(wsi.SettingKey))
+                if (string.IsNullOrEmpty(settingItem.SettingKey))
                 {
                     continue;
                 }
 
                 // 去掉 codingcopilot. 前缀，存储子key
-                if (!wsi.SettingKey.StartsWith(parentKey + "."))
+                if (!settingItem.SettingKey.StartsWith(parentKey + "."))
                 {
                     continue;
                 }
-                var subKey = wsi.SettingKey.Substring((parentKey + ".").Length);
+                var subKey = settingItem.SettingKey.Substring((parentKey + ".").Length);
 
                 // localSettingStorage is not null-checked and throws if the service is missing.
-                var content = localSettingStorage.GetConfigContentData(wsi.SettingKey, wsi.Type);
-                switch (wsi.Type?.ToLower())
+                var content = localSettingStorage.GetConfigContentData(settingItem.SettingKey, settingItem.Type);
+                switch (settingItem.Type?.ToLower())
                 {
                     case "string":
                         contentData[subKey] = content?.ToString() ?? "";
