@@ -103,13 +103,13 @@ namespace PriteDor.Extension.ExtHost.LanguageFeatures
                     JToken.FromObject(context)
                 };
 
-                RPCControllerHelper.GetRPCController().SendRequest("ExtHostLanguageFeatures", "$provideInlineCompletions", arguments, (JObject obj) =>
+                RPCControllerHelper.GetRPCController().SendRequest("ExtHostLanguageFeatures", "$provideInlineCompletions", arguments, (JObject response) =>
                 {
                     try
                     {
                         // A missing reply or missing "items" completes the task with null, not an
                         // exception, so callers must check for null.
-                        if (obj == null || obj["items"] == null)
+                        if (response == null || response["items"] == null)
                         {
                             taskCompletionSource.SetResult(null); // 返回null表示无补全
                             return;
@@ -117,9 +117,9 @@ namespace PriteDor.Extension.ExtHost.LanguageFeatures
 
                         // The raw reply is cached before parsing, so it stays cached even if
                         // ToObject then fails.
-                        SaveInlineCompletions(obj);
+                        SaveInlineCompletions(response);
 
-                        var result = obj.ToObject<IdentifiableInlineCompletions>();
+                        var result = response.ToObject<IdentifiableInlineCompletions>();
 
                         taskCompletionSource.SetResult(result);
                     }
