@@ -43,9 +43,9 @@ namespace PriteDor.Extension.ExtHost
                 // command and the third is parsed as a JSON object; fewer parts throw and are only
                 // logged.
                 string[] values = url.Split(':');
-                string first = values[1].Split('?')[0];
-                JObject second = WebUrlUtils.ParseJsonObject(values[2]);
-                JArray param = new JArray(first, second);
+                string commandId = values[1].Split('?')[0];
+                JObject commandArgs = WebUrlUtils.ParseJsonObject(values[2]);
+                JArray param = new JArray(commandId, commandArgs);
                 RPCControllerHelper.GetRPCController().SendRequest(nameof(ExtHostCommands), "$executeUriCommand", param, complete);
             }
             catch (Exception e)
