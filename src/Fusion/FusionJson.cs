@@ -62,8 +62,8 @@ namespace PriteDor.Extension.Fusion
 
                     try
                     {
-                        var msg = this.m_jsonObject["payload"].ToString();
-                        m_decodedPayload = DecodeBase64StringToJson(msg);
+                        var payload = this.m_jsonObject["payload"].ToString();
+                        m_decodedPayload = DecodeBase64StringToJson(payload);
                     }
                     catch
                     {
