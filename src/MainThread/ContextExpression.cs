@@ -58,13 +58,13 @@ public class ContextExpression : BaseBean
         string res = null;
         try
         {
-            var rpc = MefBootstrapper.Resolve<IContextHelper>();
-            string val = rpc.Context.TryGetValue(key, out res) ? res?.ToString() : null;
+            var contextHelper = MefBootstrapper.Resolve<IContextHelper>();
+            string val = contextHelper.Context.TryGetValue(key, out res) ? res?.ToString() : null;
             // Both sides must parse as floats with the current culture; an absent key or
             // non-numeric text gives null.
-            bool flag = float.TryParse(val, out float valFloat);
-            bool flag2 = float.TryParse(value, out float valueFloat);
-            if (!flag || !flag2)
+            bool valIsNumber = float.TryParse(val, out float valFloat);
+            bool valueIsNumber = float.TryParse(value, out float valueFloat);
+            if (!valIsNumber || !valueIsNumber)
             {
                 return null;
             }
@@ -101,10 +101,10 @@ public class ContextDefinedExpression : ContextExpression
             return false;
         }
         
-        var rpc = MefBootstrapper.Resolve<IContextHelper>();
+        var contextHelper = MefBootstrapper.Resolve<IContextHelper>();
         // The value is true only for "True" or a case-insensitive "true" string; a key that is
         // present with any other text counts as not defined.
-        var value = rpc.Context.TryGetValue(key, out var val) ? val : null;
+        var value = contextHelper.Context.TryGetValue(key, out var val) ? val : null;
         if (value == null)
         {
             return false;
@@ -138,8 +138,8 @@ public class ContextEqualsExpression : ContextExpression
             return false;
         }
 
-        var rpc = MefBootstrapper.Resolve<IContextHelper>();
-        var val = rpc.Context.TryGetValue(key, out var res) ? res : null;
+        var contextHelper = MefBootstrapper.Resolve<IContextHelper>();
+        var val = contextHelper.Context.TryGetValue(key, out var res) ? res : null;
         // This is an ordinal, case-sensitive string comparison, so "1" and "1.0" do not match.
         return val == value;
     }
