@@ -29,11 +29,11 @@ public class ContextNotEqualsExpression : ContextExpression
         try
         {
             var context = MefBootstrapper.Resolve<IContextHelper>();
-            var doesContainKey = context.Context.TryGetValue(key, out var _v);
-            string v = doesContainKey is true ? _v?.ToString() : null;
+            var doesContainKey = context.Context.TryGetValue(key, out var _actualValue);
+            string actualValue = doesContainKey is true ? _actualValue?.ToString() : null;
             // An absent key reads as null, so it counts as different from any non-null value and
             // the rule gives true.
-            return value != v;
+            return value != actualValue;
         }
         catch (Exception ex)
         {
