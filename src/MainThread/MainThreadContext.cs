@@ -21,11 +21,11 @@ namespace PriteDor.Extension.MainThread
         {
             if (method == SET_CONTEXT)
             {
-                setContext(args, sendResponseCallback);
+                SetContext(args, sendResponseCallback);
             }
         }
 
-        private void setContext(JArray args, Action<JToken> sendResponseCallback)
+        private void SetContext(JArray args, Action<JToken> sendResponseCallback)
         {
             // At least a key and a value are required; anything shorter is answered with false
             // without touching the store.
@@ -38,10 +38,10 @@ namespace PriteDor.Extension.MainThread
 
             try
             {
-                var manager = MefBootstrapper.Resolve<IContextHelper>();
+                var contextHelper = MefBootstrapper.Resolve<IContextHelper>();
                 // A missing context helper is still answered with true, but a null key makes
                 // SetContext throw, which is answered with false.
-                manager?.SetContext(args);
+                contextHelper?.SetContext(args);
                 sendResponseCallback(true);
             }
             catch (Exception e)
