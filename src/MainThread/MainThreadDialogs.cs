@@ -195,7 +195,7 @@ namespace PriteDor.Extension.MainThread
             try
             {
                 var options = (args != null && args.Count > 0 && args[0] is JObject o)
-                    ? (JObject)o
+                    ? o
                     : new JObject();
 
                 bool canSelectFiles = options.Value<bool?>("canSelectFiles") ?? true;
@@ -301,7 +301,7 @@ namespace PriteDor.Extension.MainThread
             try
             {
                 var options = (args != null && args.Count > 0 && args[0] is JObject o)
-                              ? (JObject)o
+                              ? o
                               : new JObject();
 
                 string saveLabel = options.Value<string>("saveLabel") ?? "Save";
