@@ -35,7 +35,7 @@ namespace PriteDor.Extension.MainThread
                     this.OpenDiffEditor(args, sendResponseCallback);
                     break;
                 case OPEN_CHANGES_VIEW:
-                    this.OpenCHangesView(args, sendResponseCallback);
+                    this.OpenChangesView(args, sendResponseCallback);
                     break;
             }
         }
@@ -140,7 +140,7 @@ namespace PriteDor.Extension.MainThread
         /// async void: callers cannot await it, and the response is only sent after every
         /// comparison window has been requested.
         /// </summary>
-        private async void OpenCHangesView(JArray args, Action<JToken> sendResponseCallback)
+        private async void OpenChangesView(JArray args, Action<JToken> sendResponseCallback)
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
