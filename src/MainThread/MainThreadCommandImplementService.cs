@@ -124,9 +124,7 @@ namespace PriteDor.Extension.MainThread
                 if (!string.IsNullOrEmpty(base64Content))
                 {
                     var bytes = Convert.FromBase64String(base64Content);
-                    var text = Encoding.UTF8.GetString(bytes);
-
-                    return text;
+                    return Encoding.UTF8.GetString(bytes);
                 }
             }
             catch (Exception)
@@ -182,7 +180,7 @@ namespace PriteDor.Extension.MainThread
                             var diffService = ServiceProvider.GlobalProvider.GetService(typeof(SVsDifferenceService)) as IVsDifferenceService;
                             if (diffService != null)
                             {
-                                var openResult = diffService.OpenComparisonWindow2(leftFile, rightFile, title, $"{title} Tooltip", "Original", "Modified", null, null, 50);
+                                diffService.OpenComparisonWindow2(leftFile, rightFile, title, $"{title} Tooltip", "Original", "Modified", null, null, 50);
                             }
 
                         }));
