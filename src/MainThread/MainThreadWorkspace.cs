@@ -121,7 +121,7 @@ namespace PriteDor.Extension.MainThread
                 var filteredFiles = System.Linq.Enumerable.Where(allFiles, file =>
                 {
                     // 检查是否需要排除
-                    bool shouldInclude = !System.Linq.Enumerable.Any(excludePatterns, exclude =>
+                    return !System.Linq.Enumerable.Any(excludePatterns, exclude =>
                     {
                         // Excludes are globs against the path below the workspace root, such as
                         // "**/node_modules/**"; see IsExcluded.
@@ -131,15 +131,13 @@ namespace PriteDor.Extension.MainThread
                         // 检查路径是否匹配排除模式
                         return IsExcluded(workspacePath, file, exclude);
                     });
-                    
-                    return shouldInclude;
                 });
 
                 // 对文件夹按照exclude模式进行过滤
                 var filteredDirs = System.Linq.Enumerable.Where(allDirs, dir =>
                 {
                     // 检查是否需要排除
-                    bool shouldInclude = !System.Linq.Enumerable.Any(excludePatterns, exclude =>
+                    return !System.Linq.Enumerable.Any(excludePatterns, exclude =>
                     {
                         if (string.IsNullOrEmpty(exclude))
                             return false;
@@ -147,8 +145,6 @@ namespace PriteDor.Extension.MainThread
                         // 检查路径是否匹配排除模式
                         return IsExcluded(workspacePath, dir, exclude);
                     });
-                    
-                    return shouldInclude;
                 });
                 // 合并文件和文件夹的结果
                 var searchResults = new List<ChatUri>();
