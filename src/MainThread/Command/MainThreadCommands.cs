@@ -286,8 +286,8 @@ namespace PriteDor.Extension.MainThread.Command
                                 if (dteOpen != null)
                                 {
                                     // Open file
-                                    var window = Extension.Utilities.PathUtils.ActivateDocument(dteOpen, Extension.Utilities.PathUtils.ConvertToUnixPath(handled));
-                                    if (window == null)
+                                    var document = Extension.Utilities.PathUtils.ActivateDocument(dteOpen, Extension.Utilities.PathUtils.ConvertToUnixPath(handled));
+                                    if (document == null)
                                     {
                                         if (System.IO.File.Exists(handled))
                                         {
