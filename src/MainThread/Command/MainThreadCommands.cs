@@ -132,7 +132,7 @@ namespace PriteDor.Extension.MainThread.Command
                                     OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
 
                         // If user clicks Yes, open the directory and select the file
-                        if (result == 6) // OLEMSGBUTTON_YESNO='4', so return values are: IDYES='6', IDNO='7'
+                        if (result == (int)Microsoft.VisualStudio.VSConstants.MessageBoxResult.IDYES) // OLEMSGBUTTON_YESNO='4', so return values are: IDYES='6', IDNO='7'
                                 {
                         try
                                     {
@@ -292,7 +292,7 @@ namespace PriteDor.Extension.MainThread.Command
                                         if (System.IO.File.Exists(handled))
                                         {
                                             // Use Guid.Empty for LOGVIEWID_Primary in .NET Framework 4.7.2
-                                            dteOpen.ItemOperations.OpenFile(handled, "{00000000-0000-0000-0000-000000000000}");
+                                            dteOpen.ItemOperations.OpenFile(handled, EnvDTE.Constants.vsViewKindPrimary);
                                         }
                                         else
                                         {
