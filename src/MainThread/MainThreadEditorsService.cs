@@ -117,7 +117,7 @@ namespace PriteDor.Extension.MainThread
                     return;
                 }
 
-                Window v = dte.ItemOperations.OpenFile(filePath);
+                Window window = dte.ItemOperations.OpenFile(filePath);
                 TextDocumentShowOptions options = null;
 
                 if (!string.IsNullOrWhiteSpace(optionsStr))
@@ -146,14 +146,14 @@ namespace PriteDor.Extension.MainThread
                     }
                 }
 
-                if (shouldActivate && v != null)
+                if (shouldActivate && window != null)
                 {
                     // 激活窗口
-                    v.Activate();
+                    window.Activate();
                 }
 
                 // A file that opens no window has no editor id, and null is sent.
-                string editorId = v == null ? null : DocumentToExtHostDataConverter.GetEditorId(v, v.Document);
+                string editorId = window == null ? null : DocumentToExtHostDataConverter.GetEditorId(window, window.Document);
                 sendResponseCallback(editorId);
             }
             catch (Exception ex)
