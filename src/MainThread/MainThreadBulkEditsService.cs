@@ -72,16 +72,16 @@ namespace PriteDor.Extension.MainThread
                             return;
                         }
                         // 打开文件
-                        Window v = dte.ItemOperations.OpenFile(path, EnvDTE.Constants.vsViewKindCode);
+                        Window window = dte.ItemOperations.OpenFile(path, EnvDTE.Constants.vsViewKindCode);
                         Document doc = PathUtils.ActivateDocument(dte, path);
                         // doc.Object is called before the doc null check, so a null document
                         // throws here and replies false.
                         var textDocument = doc.Object("TextDocument") as TextDocument;
-                        TextSelection textSelection = v?.Selection as TextSelection;
+                        TextSelection textSelection = window?.Selection as TextSelection;
                         if (doc != null && textSelection != null)
                         {
-                            var local = textEdit.textEdit;
-                            var range = local.range;
+                            var edit = textEdit.textEdit;
+                            var range = edit.range;
                             int lineCount = textDocument.EndPoint.Line;
                             // 调整行边界
                             int startLine = Math.Max(1, range.startLineNumber);
@@ -113,7 +113,7 @@ namespace PriteDor.Extension.MainThread
                             dest.MoveToLineAndOffset(endLine, endCol);
 
                             // 规范化换行符
-                            string newText = local.text.Replace("\r\n", "\n");
+                            string newText = edit.text.Replace("\r\n", "\n");
                             
                             // 替换选中区域
                             anchor.ReplaceText(dest, newText, (int)vsEPReplaceTextOptions.vsEPReplaceTextAutoformat);
