@@ -79,14 +79,14 @@ namespace PriteDor.Extension.MainThread
     {
         private const string StorageFileName = "secret-storage.xml";
         public event EventHandler<string> OnPasswordChanged;
-        private readonly SecretTable _scores = new SecretTable();
+        private readonly SecretTable _secrets = new SecretTable();
         // Set once the stored secrets have been read; until then nothing is saved over them.
         private bool _loaded;
         private SecretStorage()
         {
             // Set in the constructor, so change notifications fire from the start, including for
             // entries added by LoadState.
-            _scores.Inited = true;
+            _secrets.Inited = true;
         }
         private static SecretStorage _instance;
 
@@ -156,7 +156,7 @@ namespace PriteDor.Extension.MainThread
             {
                 LoadState();
             }
-            _scores[key] = value;
+            _secrets[key] = value;
             ExtHostSecretState.onDidChangePassword(key);
 
             this.SaveState();
@@ -164,7 +164,7 @@ namespace PriteDor.Extension.MainThread
 
         public string Get(string key)
         {
-            if (!_scores.TryGetValue(key, out string secret))
+            if (!_secrets.TryGetValue(key, out string secret))
             {
                 return null;
             }
@@ -180,9 +180,9 @@ namespace PriteDor.Extension.MainThread
             {
                 LoadState();
             }
-            if (_scores.ContainsKey(key))
+            if (_secrets.ContainsKey(key))
             {
-                _scores.Remove(key);
+                _secrets.Remove(key);
                 ExtHostSecretState.onDidChangePassword(key);
                 this.SaveState();
             }
@@ -219,7 +219,7 @@ namespace PriteDor.Extension.MainThread
                                 // empty value saved by Set does not survive a restart.
                                 if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(value))
                                 {
-                                    _scores[key] = value;
+                                    _secrets[key] = value;
                                 }
                             }
                         }
@@ -246,7 +246,7 @@ namespace PriteDor.Extension.MainThread
                 XElement doc = new XElement("MapStorage");
                 XElement scoresElement = new XElement("Scores");
 
-                foreach (var item in _scores)
+                foreach (var item in _secrets)
                 {
                     XElement entry = new XElement("Entry");
                     entry.SetAttributeValue("key", item.Key);
