@@ -40,11 +40,11 @@ namespace PriteDor.Extension.MainThread
             }
             string terminalIdStr = args[0].ToString();
             string commandLine = args[1].ToString();
-            if (!int.TryParse(terminalIdStr, out int tid))
+            if (!int.TryParse(terminalIdStr, out int terminalId))
             {
                 return;
             }
-            MefBootstrapper.Resolve<TerminalService>().ExecuteCommand(tid, commandLine);
+            MefBootstrapper.Resolve<TerminalService>().ExecuteCommand(terminalId, commandLine);
         }
     }
 }
