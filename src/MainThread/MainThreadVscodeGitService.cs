@@ -261,14 +261,14 @@ namespace PriteDor.Extension.MainThread
                         return "";
                     }
                     
-                    var repo = GitUtil.GetRepositoryManager(detectedPath);
-                    if (repo == null)
+                    var manager = GitUtil.GetRepositoryManager(detectedPath);
+                    if (manager == null)
                     {
                         Logger.Info(typeof(MainThreadVscodeGitService), "Diff: No git repository found");
                         return "";
                     }
 
-                    return GetGitDiff(repo.RepositoryPath);
+                    return GetGitDiff(manager.RepositoryPath);
                 }).ConfigureAwait(false);
                 
                 Logger.Info(typeof(MainThreadVscodeGitService), $"Diff: Retrieved diff with length {result?.Length ?? 0}");
