@@ -368,9 +368,9 @@ namespace PriteDor.Extension.MainThread
                 // unchanged.
                 if (_icon.StartsWith("$(") && _icon.EndsWith(")"))
                 {
-                    string v = _icon.Substring(2, _icon.Length - 3);
-                    v = v.Replace('-', '_');
-                    return "COPILOT_" + v.ToUpper();
+                    string iconName = _icon.Substring(2, _icon.Length - 3);
+                    iconName = iconName.Replace('-', '_');
+                    return "COPILOT_" + iconName.ToUpper();
                 }
 
                 return _icon;
