@@ -225,9 +225,9 @@ internal class MainThreadConfiguration : MainThreadProxy, IMainThreadProxy
                                 {
                                     _localSettingStorageService.SaveConfigBooleanContentData(settingKey, defaultBoolean);
                                 }
-                                else if (bool.TryParse(configItem.DefaultValue.ToString(), out var _b))
+                                else if (bool.TryParse(configItem.DefaultValue.ToString(), out var parsedBoolean))
                                 {
-                                    _localSettingStorageService.SaveConfigBooleanContentData(settingKey, _b);
+                                    _localSettingStorageService.SaveConfigBooleanContentData(settingKey, parsedBoolean);
                                 }
 
                                 break;
