@@ -98,8 +98,8 @@ namespace PriteDor.Extension.MainThread
                     orderby menu.GetRealGroup() 
                     select menu)
                     .ThenBy(menu => menu.GetPriority().GetValueOrDefault()).ToList();
-                var instance = MefBootstrapper.Resolve<CodeWinContextMenuManager>();
-                instance.SetMenuList(menuList);
+                var codeWinContextMenuManager = MefBootstrapper.Resolve<CodeWinContextMenuManager>();
+                codeWinContextMenuManager.SetMenuList(menuList);
                 sendResponseCallback(true);
             }
             catch (Exception e)
