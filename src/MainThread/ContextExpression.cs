@@ -59,7 +59,7 @@ public class ContextExpression : BaseBean
         try
         {
             var contextHelper = MefBootstrapper.Resolve<IContextHelper>();
-            string val = contextHelper.Context.TryGetValue(key, out res) ? res?.ToString() : null;
+            string val = contextHelper.Context.TryGetValue(key, out res) ? res : null;
             // Both sides must parse as floats with the current culture; an absent key or
             // non-numeric text gives null.
             bool valIsNumber = float.TryParse(val, out float valFloat);

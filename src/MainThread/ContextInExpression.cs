@@ -32,9 +32,9 @@ public class ContextInExpression : ContextExpression
         {
             var context = MefBootstrapper.Resolve<IContextHelper>();
             var doesContainKey = context.Context.TryGetValue(key, out var _value);
-            string value = doesContainKey is true ? _value?.ToString() : null;
+            string value = doesContainKey is true ? _value : null;
             var doesContainValueKey = context.Context.TryGetValue(valueKey, out var _valueKey);
-            string actualValueKey = doesContainValueKey is true ? _valueKey?.ToString() : null;
+            string actualValueKey = doesContainValueKey is true ? _valueKey : null;
             // A missing or empty value on either side is treated as no match. For example,
             // "a.cs;b.cs" contains "b.cs" and gives true, but an empty key value gives false.
             return !string.IsNullOrEmpty(actualValueKey) && !string.IsNullOrEmpty(value) && actualValueKey.Contains(value);

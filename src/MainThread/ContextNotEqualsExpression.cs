@@ -30,7 +30,7 @@ public class ContextNotEqualsExpression : ContextExpression
         {
             var context = MefBootstrapper.Resolve<IContextHelper>();
             var doesContainKey = context.Context.TryGetValue(key, out var _actualValue);
-            string actualValue = doesContainKey is true ? _actualValue?.ToString() : null;
+            string actualValue = doesContainKey is true ? _actualValue : null;
             // An absent key reads as null, so it counts as different from any non-null value and
             // the rule gives true.
             return value != actualValue;
