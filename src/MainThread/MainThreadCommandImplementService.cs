@@ -35,7 +35,7 @@ namespace PriteDor.Extension.MainThread
                     this.OpenDiffEditor(args, sendResponseCallback);
                     break;
                 case OPEN_CHANGES_VIEW:
-                    this.OpenCHangesView(args, sendResponseCallback);
+                    this.OpenChangesView(args, sendResponseCallback);
                     break;
             }
         }
@@ -124,9 +124,7 @@ namespace PriteDor.Extension.MainThread
                 if (!string.IsNullOrEmpty(base64Content))
                 {
                     var bytes = Convert.FromBase64String(base64Content);
-                    var text = Encoding.UTF8.GetString(bytes);
-
-                    return text;
+                    return Encoding.UTF8.GetString(bytes);
                 }
             }
             catch (Exception)
@@ -140,7 +138,7 @@ namespace PriteDor.Extension.MainThread
         /// async void: callers cannot await it, and the response is only sent after every
         /// comparison window has been requested.
         /// </summary>
-        private async void OpenCHangesView(JArray args, Action<JToken> sendResponseCallback)
+        private async void OpenChangesView(JArray args, Action<JToken> sendResponseCallback)
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
@@ -182,7 +180,7 @@ namespace PriteDor.Extension.MainThread
                             var diffService = ServiceProvider.GlobalProvider.GetService(typeof(SVsDifferenceService)) as IVsDifferenceService;
                             if (diffService != null)
                             {
-                                var openResult = diffService.OpenComparisonWindow2(leftFile, rightFile, title, $"{title} Tooltip", "Original", "Modified", null, null, 50);
+                                diffService.OpenComparisonWindow2(leftFile, rightFile, title, $"{title} Tooltip", "Original", "Modified", null, null, 50);
                             }
 
                         }));

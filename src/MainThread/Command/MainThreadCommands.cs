@@ -132,7 +132,7 @@ namespace PriteDor.Extension.MainThread.Command
                                     OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
 
                         // If user clicks Yes, open the directory and select the file
-                        if (result == 6) // OLEMSGBUTTON_YESNO='4', so return values are: IDYES='6', IDNO='7'
+                        if (result == (int)Microsoft.VisualStudio.VSConstants.MessageBoxResult.IDYES) // OLEMSGBUTTON_YESNO='4', so return values are: IDYES='6', IDNO='7'
                                 {
                         try
                                     {
@@ -286,13 +286,13 @@ namespace PriteDor.Extension.MainThread.Command
                                 if (dteOpen != null)
                                 {
                                     // Open file
-                                    var window = Extension.Utilities.PathUtils.ActivateDocument(dteOpen, Extension.Utilities.PathUtils.ConvertToUnixPath(handled));
-                                    if (window == null)
+                                    var document = Extension.Utilities.PathUtils.ActivateDocument(dteOpen, Extension.Utilities.PathUtils.ConvertToUnixPath(handled));
+                                    if (document == null)
                                     {
                                         if (System.IO.File.Exists(handled))
                                         {
                                             // Use Guid.Empty for LOGVIEWID_Primary in .NET Framework 4.7.2
-                                            dteOpen.ItemOperations.OpenFile(handled, "{00000000-0000-0000-0000-000000000000}");
+                                            dteOpen.ItemOperations.OpenFile(handled, EnvDTE.Constants.vsViewKindPrimary);
                                         }
                                         else
                                         {
